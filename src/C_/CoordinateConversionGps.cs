@@ -1153,7 +1153,7 @@ namespace LocationEngine {
       // Scale Rotate(B1) * ScaleFactor
       B1RotateScale1.x = B1RotateScale1.x * ScaleFactor.x;
       B1RotateScale1.y = B1RotateScale1.y * ScaleFactor.y;
-      B1RotateScale1.z = B1RotateScale1.z * ScaleFactor.z;
+      B1RotateScale1.z = B1.z * ScaleFactor.z;
 
       // B1 * Rotation * Scale + Translation = A1 = X
       // Translation = X - (B1 * Rotation * Scale)

@@ -144,7 +144,7 @@ namespace LocationEngine
 				{	
  					AddSample( rssi, distance );
 				}
-				catch ( LocationEngine.InvalidSampleException ) 
+				catch ( InvalidSampleException ) 
 				{
 					if ( ix.DebugLevel>=1) Notify.BadXml( "ParseCalibrationPoints() -- Invalid calibration point in the XML config file.  No valid RSSI Distance Map.");
 					return false;

@@ -76,6 +76,7 @@ namespace Test
 		/// </summary>
 		public void PrintFails(string caller)
 		{
+			Console.WriteLine("{0}: {1}", caller, FailString());
 		}
 
 		/// <summary>
@@ -83,6 +84,7 @@ namespace Test
 		/// </summary>
 		public static void PrintTotalFails()
 		{
+			Console.WriteLine("Total test fails: {0}", totalTestFails);
 		}
 	}
 

@@ -140,7 +140,7 @@ namespace LocationEngine
         public byte Stop()
         {
             // Send a status update notification message that the service is stopping
-            byte[] message = NotifyStatusMessage.BuildNotifyStatusMessage(ixmsg.NOTIFY_STATUS_STOPPED);
+            byte[] message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_STOPPED);
             SendMessage(message);
 
             return (ServiceState = 1);
@@ -163,7 +163,7 @@ namespace LocationEngine
         /// <returns></returns>
         public byte Pause()
         {
-            byte[] message = NotifyStatusMessage.BuildNotifyStatusMessage(ixmsg.NOTIFY_STATUS_PAUSED);
+            byte[] message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_PAUSED);
             SendMessage(message);
 
             return (ServiceState = 4);
@@ -175,7 +175,7 @@ namespace LocationEngine
         /// <returns></returns>
         public byte Continue()
         {
-            byte[] message = NotifyStatusMessage.BuildNotifyStatusMessage(ixmsg.NOTIFY_STATUS_CONTINUE);
+            byte[] message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_RESUMED);
             SendMessage(message);
 
             return (ServiceState = 3);
@@ -192,7 +192,7 @@ namespace LocationEngine
         public byte Shutdown()
         {
             // Send a status update notification message that the service is stopping
-            byte[] message = NotifyStatusMessage.BuildNotifyStatusMessage(ixmsg.NOTIFY_STATUS_STOPPED);
+            byte[] message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_STOPPED);
             SendMessage(message);
 
             receive_thread.Abort();
@@ -506,12 +506,12 @@ namespace LocationEngine
                 anchor_manager = new AnchorManager(xml_configuration);
                 if (!anchor_manager.distance_map_valid)
                 {
-                    byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(ixmsg.NOTIFY_STATUS_MISSING_DISTANCE_MAP, xml_file_name);
+                    byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_WARNING_BAD_DISTANCE_MAP, xml_file_name);
                     SendMessage(r_message);
                 }
                 else if (!anchor_manager.anchor_manager_valid)
                 {
-                    byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(ixmsg.NOTIFY_STATUS_MISSING_ANCHOR_LIST, xml_file_name);
+                    byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_WARNING_NO_ANCHOR_DATA, xml_file_name);
                     SendMessage(r_message);
                 }
 
@@ -519,13 +519,13 @@ namespace LocationEngine
                 coordinate_conversion_to_gps = new CoordinateConversionGps(xml_configuration);
                 if (!coordinate_conversion_to_gps.initialized_ok)
                 {
-                    byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(ixmsg.NOTIFY_STATUS_NO_DISTANCE_MAP, xml_file_name);
+                    byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_WARNING_BAD_GPS_MAPPING, xml_file_name);
                     SendMessage(r_message);
                 }
                 else
                 {
                     // Send status message for identity conversion results 
-                    byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(ixmsg.NOTIFY_STATUS_CONFIG_IDENTITY_TEST, coordinate_conversion_to_gps.IdentityTestResultStr);
+                    byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_GPS_MAPPING_INFO, coordinate_conversion_to_gps.IdentityTestResultStr);
                     SendMessage(r_message);
                 }
             }
@@ -549,12 +549,12 @@ namespace LocationEngine
 
             if (return_status == 1)
             {
-                byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(ixmsg.NOTIFY_STATUS_CONFIG_FILE_LOADED_SUCCESS, xml_file_name);
+                byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_LOAD_SUCCESS, xml_file_name);
                 SendMessage(r_message);
             }
             else
             {
-                byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(ixmsg.NOTIFY_STATUS_CONFIG_FILE_LOADED_FAIL, xml_file_name);
+                byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_LOAD_FAIL, xml_file_name);
                 SendMessage(r_message);
             }
             return (1);
@@ -581,11 +581,11 @@ namespace LocationEngine
             receive_thread.IsBackground = true;
             receive_thread.Start();
 
-            byte[] v_message = NotifyStatusMessage.BuildNotifyStatusMessage(ixmsg.NOTIFY_LOCATION_ENGINE_VERSION, version_string);
+            byte[] v_message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_DEBUG_STRING, version_string);
             SendMessage(v_message); 
 
 
-            byte[] message = NotifyStatusMessage.BuildNotifyStatusMessage(ixmsg.NOTIFY_STATUS_STARTED);
+            byte[] message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_STARTED);
             SendMessage(message);
         }
 
@@ -636,7 +636,7 @@ namespace LocationEngine
                 }
                 switch (ixmsg.GetType(message))
                 {
-                    case ixmsg.HEART_BEAT_MESSAGE:
+                    case ixmsg.msg_TYPE_HEARTBEAT:
                         {
                             byte[] response = ixmsg.ProcessHeartBeatMessage(message);
                             if (response != null)
@@ -656,7 +656,7 @@ namespace LocationEngine
                             }
                             break;
                         }
-                    case ixmsg.LOCATION_ENGINE_COMPUTE_LOCATION_MESSAGE:
+                    case ixmsg.msg_TYPE_COMPUTE_LOCATION:
                         {
                             if (ix.DebugLevel >= 5)
                             {
@@ -669,7 +669,7 @@ namespace LocationEngine
                             ParseComputeLocationMessage(message);
                             break;
                         }
-                    case ixmsg.LOCATION_ENGINE_PUBLISH_LOCATION_MESSAGE:
+                    case ixmsg.msg_TYPE_PUBLISH_LOCATION:
                         {
                             if (ix.DebugLevel >= 5)
                             {
@@ -677,7 +677,7 @@ namespace LocationEngine
                             }
                             break;
                         }
-                    case ixmsg.UPDATE_CONFIG_MESSAGE:
+                    case ixmsg.msg_TYPE_NOTIFY_STATUS:
                         {
                             if (ix.DebugLevel >= 5)
                             {
@@ -685,7 +685,7 @@ namespace LocationEngine
                             }
                             break;
                         }
-                    case ixmsg.CONFIGURATION_UPDATE_MESSAGE:
+                    case ixmsg.msg_TYPE_CONFIG_UPDATE:
                         {
                             // When the message is the configuration update message received from the Manager, we will reload the configuration.
                             if (ix.DebugLevel >= 5)
@@ -731,7 +731,7 @@ namespace LocationEngine
 
         private int ParseComputeLocationMessage(byte[] message)
         {
-            if (message.Length < ixmsg.FIXED_PORTION_COMPUTE_LOCATION_MESSAGE_SIZE)
+            if (message.Length < ixmsg.index_CLM_MSG_ANCHOR_COUNT)
             {
                 if (ix.DebugLevel >= 1)
                 {
@@ -835,7 +835,7 @@ namespace LocationEngine
         public void SendStoppedMessage()
         {
             // Send a status update notification message that the service is stopping
-            byte[] message = NotifyStatusMessage.BuildNotifyStatusMessage(ixmsg.NOTIFY_STATUS_STOPPED);
+            byte[] message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_STOPPED);
             SendMessage(message);
         }
 

@@ -21,6 +21,14 @@ namespace LocationEngine
 
         public const string UninitializedConfigFileName = ".";
         public const string RegistrySubKeyStr = @"SOFTWARE\Honeywell\IX";
+
+        // DebugLevel values
+        public class Verbocity
+        {
+            public const byte Minimal = 1;
+            public const byte High = 4;
+            public const byte Full = 5;
+        }
         #endregion
         
         #region Static Variables
@@ -30,6 +38,7 @@ namespace LocationEngine
      
         public static void WriteServiceLogEntry(string log_str)
         {
+            System.Diagnostics.EventLog.WriteEntry(ServiceName, log_str);
         }
 
         /// <summary>
@@ -177,7 +186,7 @@ namespace LocationEngine
             }
             catch (System.IO.FileNotFoundException)
             {
-                string filepath_2 = "..\\..\\..\\..\\src\\data\\zones1-6_Calib_new.xml";
+                string filepath_2 = "../../../../src/data/zones1-6_Calib_new.xml";
                 FileInfo fileinfo_2 = new FileInfo(filepath_2);
                 fileinfo_2.Length.ToString();
 
