@@ -1,5 +1,3 @@
-using System;
-
 namespace Linfit.Levenbergmarquardt
 {
 	///<summary>Fits the line y = p[1]*x + p[2] through the points (x, y) for LinFit.</summary>
