@@ -118,6 +118,7 @@ namespace LocationEngineTests
             using (Engine e = new Engine())
             {
                 e.Send("raw", "4202001401000000AABBCCDD00000009");
+                e.Send("raw", "4205");  // a configuration update cut short
                 e.Send("heartbeat", "9");
                 byte[] reply = e.Next();
                 Assert.Equal(ixmsg.msg_TYPE_HEARTBEAT, ixmsg.GetType(reply));

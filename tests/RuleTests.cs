@@ -51,6 +51,14 @@ namespace LocationEngineTests
         }
 
         [Fact]
+        public void GreatCircleDistanceOfDegreesIsInRadians()
+        {
+            // (longitude, latitude) in degrees: a degree along a meridian, a quarter of the equator
+            Assert.Equal(System.Math.PI / 180, CoordinateConversionGps.CalculateRadiansDistance(new Coordinates(-93.27, 44.98, 0), new Coordinates(-93.27, 45.98, 0)), 1e-9);
+            Assert.Equal(System.Math.PI / 2, CoordinateConversionGps.CalculateRadiansDistance(new Coordinates(0, 0, 0), new Coordinates(90, 0, 0)), 1e-9);
+        }
+
+        [Fact]
         public void EstimatorPlacesTheTagFromFourTwoOrOneAnchors()
         {
             // A map where distance = 10 ^ ((-rssi - 20) / 20), and anchors in four directions from the tag
@@ -132,11 +140,13 @@ namespace LocationEngineTests
         }
 
         [Fact]
-        public void MapWithFewerThanTwoSamplesThrows()
+        public void MapWithFewerThanTwoSamplesGivesNoDistanceAndItsParametersThrow()
         {
             RssiDistanceMap map = new RssiDistanceMap();
             map.AddSample(-50, 10);
-            Assert.Throws<NoSamplesException>(() => map.GetDistance(-50));
+            Assert.Equal(-1, map.GetDistance(-50));
+            Assert.Equal("Invalid RSSI-Distance map", map.ToString());
+            Assert.Throws<NoSamplesException>(() => map.exponent);
         }
 
         [Fact]

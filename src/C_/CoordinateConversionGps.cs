@@ -806,10 +806,10 @@ namespace LocationEngine {
       double nColatitudeR;
       double nColatitudeS;
 
-      DeltaLongitude = System.Math.Abs(R.x-S.x);
+      DeltaLongitude = DegreesToRadians(System.Math.Abs(R.x-S.x));
       
-      nColatitudeS = System.Math.Abs(90.0 - S.y);
-      nColatitudeR = System.Math.Abs(90.0 - R.y);
+      nColatitudeS = DegreesToRadians(System.Math.Abs(90.0 - S.y));
+      nColatitudeR = DegreesToRadians(System.Math.Abs(90.0 - R.y));
       nDistance = System.Math.Acos(
         (System.Math.Cos(nColatitudeS)*System.Math.Cos(nColatitudeR)) +
         (System.Math.Sin(nColatitudeS)*System.Math.Sin(nColatitudeR)*System.Math.Cos(DeltaLongitude))

@@ -257,6 +257,10 @@ namespace LocationEngine
 			{
 				return -1;
 			}
+			catch (NoSamplesException)
+			{
+				return -1;
+			}
 
             return dist;
 		}
@@ -331,6 +335,8 @@ namespace LocationEngine
 			try {
 				return string.Format( "offset= {0:G4}, exponent= {1:G4}", offset, exponent );
 			} catch ( NotCalculatedException ){
+				return string.Format("Invalid RSSI-Distance map");
+			} catch ( NoSamplesException ){
 				return string.Format("Invalid RSSI-Distance map");
 			}
 		}

@@ -601,7 +601,17 @@ namespace LocationEngine
                     byte[] message = udp.Receive(ref start);
                     if (ServiceState == 3)
                     {
-                        ParseMessage(message);
+                        try
+                        {
+                            ParseMessage(message);
+                        }
+                        catch (Exception e)
+                        {
+                            if (ix.DebugLevel >= 1)
+                            {
+                                Console.WriteLine(e.ToString());
+                            }
+                        }
                         if (LogAll == 1)
                         {
                             SendDebugMessageUDP(message);
