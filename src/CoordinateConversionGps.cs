@@ -126,7 +126,7 @@ namespace LocationEngine {
       }
       this.initialized_ok = true;
       
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("Loading GPSReferences 1,2 and 3 for GPS/Cartesian conversion\n");
         Console.WriteLine(this.ToPrettyString());
       }
@@ -244,7 +244,7 @@ namespace LocationEngine {
       LocalReferencePoint3.x *= Math.Cos(DegreesToRadians(GpsLocalOrigin.y)) * EarthFeetPerDegreeLat;
       LocalReferencePoint3.y *= EarthFeetPerDegreeLat;
 
-      if (ix.DebugLevel >= 5){
+      if (ix.DebugLevel >= ix.Verbocity.Full){
         Console.WriteLine("b1 feet, coords: " + LocalReferencePoint1.ToStringCsv());
         Console.WriteLine("b2 feet, coords: " + LocalReferencePoint2.ToStringCsv());
         Console.WriteLine("b3 feet, coords: " + LocalReferencePoint3.ToStringCsv());
@@ -313,12 +313,12 @@ namespace LocationEngine {
       Coordinates pointS;
       Coordinates pointT;
       Coordinates deltaPoint = new Coordinates(0, 0, 0);
-      if (ix.DebugLevel >= 5){
+      if (ix.DebugLevel >= ix.Verbocity.Full){
         Console.WriteLine("PrecisionA:" + PrecisionA.ToStringCsv());
         Console.WriteLine("PrecisionB:" + PrecisionB.ToStringCsv());
       }
       pointC = AToBCoord(this.PointA1);
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("A1:B1:C:###########################");
         Console.WriteLine(this.PointA1.ToStringCsv());
         Console.WriteLine(this.PointB1.ToStringCsv());
@@ -328,13 +328,13 @@ namespace LocationEngine {
       pointC.precision_y = this.PrecisionB.y;
       pointC.precision_z = this.PrecisionB.z;
       if (pointC != this.PointB1) {
-        if (ix.DebugLevel >= 5) {
+        if (ix.DebugLevel >= ix.Verbocity.Full) {
           Console.WriteLine("WARNING");
         }
         successes += 1;
       }
       else {
-        if (ix.DebugLevel >= 5) {
+        if (ix.DebugLevel >= ix.Verbocity.Full) {
           Console.WriteLine("OK");
         }
       }
@@ -342,7 +342,7 @@ namespace LocationEngine {
       deltaPoint.x = PointB1.x - pointC.x;
       deltaPoint.y = PointB1.y - pointC.y;
       deltaPoint.z = PointB1.z - pointC.z;
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("B1 Delta in Degrees, given - translated");
         Console.WriteLine(deltaPoint.ToStringCsv());
       }
@@ -351,13 +351,13 @@ namespace LocationEngine {
         this.PointB1.y /* lat */, 
         EarthRadiusMeters 
       ); 
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("AbsoluteGPSTranslationError in Meters(1):###########################");
         Console.WriteLine(ErrorMetersLat.ToStringCsv());
       }
 
       pointT = this.AToBCoord(this.PointA2);
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("A2:B2:C:###########################");
         Console.WriteLine(this.PointA2.ToStringCsv());
         Console.WriteLine(this.PointB2.ToStringCsv());
@@ -367,20 +367,20 @@ namespace LocationEngine {
       pointT.precision_y = this.PrecisionB.y;
       pointT.precision_z = this.PrecisionB.z;
       if (pointT != this.PointB2) {
-        if (ix.DebugLevel >= 5) {
+        if (ix.DebugLevel >= ix.Verbocity.Full) {
           Console.WriteLine("WARNING");
         }
         successes += 1;
       }
       else {
-        if (ix.DebugLevel >= 5) {
+        if (ix.DebugLevel >= ix.Verbocity.Full) {
           Console.WriteLine("OK");
         }
       }
       deltaPoint.x = PointB2.x - pointT.x;
       deltaPoint.y = PointB2.y - pointT.y;
       deltaPoint.z = PointB2.z - pointT.z;
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("B2 Delta in Degrees, given - translated");
         Console.WriteLine(deltaPoint.ToStringCsv());
       }
@@ -389,13 +389,13 @@ namespace LocationEngine {
         this.PointB2.y /* lat */,
         EarthRadiusMeters
       );
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("AbsoluteGPSTranslationError in Meters(2):###########################");
         Console.WriteLine(ErrorMetersLon.ToStringCsv());
       }
 
       pointP = this.AToBCoord(this.PointA3);
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("A3:B3:C:###########################");
         Console.WriteLine(this.PointA3.ToStringCsv());
         Console.WriteLine(this.PointB3.ToStringCsv());
@@ -405,20 +405,20 @@ namespace LocationEngine {
       pointP.precision_y = this.PrecisionB.y;
       pointP.precision_z = this.PrecisionB.z;
       if (pointP != this.PointB3) {
-        if (ix.DebugLevel >= 5) {
+        if (ix.DebugLevel >= ix.Verbocity.Full) {
           Console.WriteLine("WARNING");
         }
         successes += 1;
       }
       else {
-        if (ix.DebugLevel >= 5) {
+        if (ix.DebugLevel >= ix.Verbocity.Full) {
           Console.WriteLine("OK");
         }
       }
       deltaPoint.x = PointB3.x - pointP.x;
       deltaPoint.y = PointB3.y - pointP.y;
       deltaPoint.z = PointB3.z - pointP.z;
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("B3 Delta in Degrees, given - translated");
         Console.WriteLine(deltaPoint.ToStringCsv());
       }
@@ -427,21 +427,21 @@ namespace LocationEngine {
         this.PointB3.y /* lat */,
         EarthRadiusMeters
       );
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("AbsoluteGPSTranslationError in Meters(3):###########################");
         Console.WriteLine(ErrorMetersAlt.ToStringCsv());
       }
 
 
 
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("B1:A1:C:###########################");
         Console.WriteLine(this.PointB1.ToStringCsv());
         Console.WriteLine(this.PointA1.ToStringCsv());
       }
       pointS = this.BToACoord(this.PointB1);
       distance.Difference(PointA1, pointS);
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine(pointS.ToStringCsv());
         Console.WriteLine(distance.ToStringCsv());
       }
@@ -449,24 +449,24 @@ namespace LocationEngine {
       pointS.precision_y = this.PrecisionA.y;
       pointS.precision_z = this.PrecisionA.z;
       if (pointS != this.PointA1) {
-        if (ix.DebugLevel >= 5) {
+        if (ix.DebugLevel >= ix.Verbocity.Full) {
           Console.WriteLine("WARNING");
         }
         successes += 1;
       }
       else {
-        if (ix.DebugLevel >= 5) {
+        if (ix.DebugLevel >= ix.Verbocity.Full) {
           Console.WriteLine("OK");
         }
       }
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("B2:A2:C:###########################");
         Console.WriteLine(this.PointB2.ToStringCsv());
         Console.WriteLine(this.PointA2.ToStringCsv());
       }
       pointR = this.BToACoord(this.PointB2);
       distance.Difference(PointA2, pointR);
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine(pointR.ToStringCsv());
         Console.WriteLine(distance.ToStringCsv());
       }
@@ -474,24 +474,24 @@ namespace LocationEngine {
       pointR.precision_y = this.PrecisionA.y;
       pointR.precision_z = this.PrecisionA.z;
       if (pointR != this.PointA2) {
-        if (ix.DebugLevel >= 5) {
+        if (ix.DebugLevel >= ix.Verbocity.Full) {
           Console.WriteLine("WARNING");
         }
         successes += 1;
       }
       else {
-        if (ix.DebugLevel >= 5) {
+        if (ix.DebugLevel >= ix.Verbocity.Full) {
           Console.WriteLine("OK");
         }
       }
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("B3:A3:C:###########################");
         Console.WriteLine(this.PointB3.ToStringCsv());
         Console.WriteLine(this.PointA3.ToStringCsv());
       }
       pointF = this.BToACoord(this.PointB3);
       distance.Difference(PointA3, pointF);
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine(pointF.ToStringCsv());
         Console.WriteLine(distance.ToStringCsv());
       }
@@ -499,13 +499,13 @@ namespace LocationEngine {
       pointF.precision_y = this.PrecisionA.y;
       pointF.precision_z = this.PrecisionA.z;
       if (pointF != this.PointA3) {       
-        if (ix.DebugLevel >= 5) {
+        if (ix.DebugLevel >= ix.Verbocity.Full) {
           Console.WriteLine("WARNING");
         }
         successes += 1;
       }
       else {
-        if (ix.DebugLevel >= 5) {
+        if (ix.DebugLevel >= ix.Verbocity.Full) {
           Console.WriteLine("OK");
         }
       }
@@ -551,21 +551,21 @@ namespace LocationEngine {
       double y = 0;
       double z = 0;
       if (!double.TryParse(strx, out x)) {
-        if (ix.DebugLevel >= 1)
+        if (ix.DebugLevel >= ix.Verbocity.Minimal)
         {
           Notify.BadXml(string.Format("Cartesian Coordinate 'x={0}' is not a number",strx));
         }
         return null;
       }
       if (!double.TryParse(stry, out y)) {
-        if (ix.DebugLevel >= 1)
+        if (ix.DebugLevel >= ix.Verbocity.Minimal)
         {
           Notify.BadXml(string.Format("Cartesian Coordinate 'y={0}' is not a number", stry));
         }
         return null;
       }
       if (!double.TryParse(strz, out z)) {
-        if (ix.DebugLevel >= 1)
+        if (ix.DebugLevel >= ix.Verbocity.Minimal)
         {
           Notify.BadXml(string.Format("Cartesian Coordinate 'z={0}' is not a number", strz));
         }
@@ -592,21 +592,21 @@ namespace LocationEngine {
       double lon = 0;
       double alt = 0;
       if (!double.TryParse(strlat, out lat)) {
-        if (ix.DebugLevel >= 1)
+        if (ix.DebugLevel >= ix.Verbocity.Minimal)
         {
           Notify.BadXml(string.Format("GPS Coordinate 'lat={0}' is not a number", strlat));
         }
         return null;
       }
       if (!double.TryParse(strlon, out lon)) {
-        if (ix.DebugLevel >= 1)
+        if (ix.DebugLevel >= ix.Verbocity.Minimal)
         {
           Notify.BadXml(string.Format("GPS Coordinate 'lon={0}' is not a number", strlon));
         }
         return null;
       }
       if (!double.TryParse(stralt, out alt)) {
-        if (ix.DebugLevel >= 1)
+        if (ix.DebugLevel >= ix.Verbocity.Minimal)
         {
           Notify.BadXml(string.Format("GPS Coordinate 'alt={0}' is not a number", stralt));
         }
@@ -947,15 +947,15 @@ namespace LocationEngine {
       
       // rotate before computing Gps distances
      B1R = RotateRadians(B1, CCWRotationAngle);
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("Rotate prior to scale calc\n"+B1R.ToStringCsv());
       }
       B2R = RotateRadians(B2, CCWRotationAngle);
-     if (ix.DebugLevel >= 5) {
+     if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine(B2R.ToStringCsv());
       }
       B3R = RotateRadians(B3, CCWRotationAngle);
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine(B3R.ToStringCsv());
       }
 
@@ -1056,7 +1056,7 @@ namespace LocationEngine {
       double DeltaY3A = A3.y - A2.y;
       hbArcLength = Math.Abs(DeltaX3A) + Math.Abs(DeltaY3A);
 
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine(
           "GPS Scale Rank(A1-A2({0:F8}),A1-A3({1:F8}),A2-A3({2:F8})",
           haArcLength, qbArcLength, hbArcLength);
@@ -1091,13 +1091,13 @@ namespace LocationEngine {
             
      // rotate, then compute scale pair
       qb = RotateRadians(qb, CCWRotationAngle);
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("Rotate prior to scale calc\n" + qb.ToStringCsv());
         Console.WriteLine("\nAngle:"+RadiansToDegrees(CCWRotationAngle));
       }
 
       qa = RotateRadians(qa, CCWRotationAngle);
-      if (ix.DebugLevel >= 5) {
+      if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("\nRotate prior to scale calc\n" + qa.ToStringCsv());
         Console.WriteLine("\nAngle:" + RadiansToDegrees(CCWRotationAngle));
       }

@@ -41,14 +41,14 @@ namespace LocationEngine
             config_file_name = GetConfigFileString();
             if (config_file_name == null)
             {
-                if (ix.DebugLevel >= 4)
+                if (ix.DebugLevel >= ix.Verbocity.High)
                 {
                     Console.WriteLine("WARNING: ConfigFileUninitialized: \".\"");
                 }
                 SetConfigFileString(".");
             }
 
-            if (ix.DebugLevel >= 1)
+            if (ix.DebugLevel >= ix.Verbocity.Minimal)
             {
                 Console.WriteLine("INFO: Location Engine {0}", version_string);
             }
@@ -83,7 +83,7 @@ namespace LocationEngine
             if (reg_key.GetValue(LOCATIONCONFIGFILE) != null)
             {
                 ConfigFName = (String)reg_key.GetValue(LOCATIONCONFIGFILE);
-                if (ix.DebugLevel >= 4)
+                if (ix.DebugLevel >= ix.Verbocity.High)
                 {
                     if (ConfigFName.Length == 0)
                     {
@@ -98,7 +98,7 @@ namespace LocationEngine
             }
             else
             {
-                if (ix.DebugLevel >= 4)
+                if (ix.DebugLevel >= ix.Verbocity.High)
                 {
                     Console.WriteLine("FAILED to Read registry Config File name");
                 }
@@ -217,7 +217,7 @@ namespace LocationEngine
             if (xml_file_name.Length == 0)
             {
                 ix.WriteServiceLogEntry("Load config file '<null>' FAIL, file does not exist - no change");
-                if (ix.DebugLevel >= 1)
+                if (ix.DebugLevel >= ix.Verbocity.Minimal)
                 {
                     Console.WriteLine("Load config file '<null>' FAIL, file does not exist - no change");
                 }
@@ -235,7 +235,7 @@ namespace LocationEngine
                 if (!fi.Exists || xml_file_name == ".") // missing file or unset file name 
                 {
                     ix.WriteServiceLogEntry("Load config file '" + xml_file_name + "' FAIL, file does not exist - no change");
-                    if (ix.DebugLevel >= 1)
+                    if (ix.DebugLevel >= ix.Verbocity.Minimal)
                     {
                         Console.WriteLine("Load config file '" + xml_file_name + "' FAIL, file does not exist - no change");
                     }
@@ -245,7 +245,7 @@ namespace LocationEngine
                     return (0);
                 }
                 ix.WriteServiceLogEntry("Loading Configuration File: " + xml_file_name);
-                if (ix.DebugLevel >= 1)
+                if (ix.DebugLevel >= ix.Verbocity.Minimal)
                 {
                     Console.WriteLine("Loading Configuration File: " + xml_file_name);
                 }
@@ -255,7 +255,7 @@ namespace LocationEngine
             }
             catch (Exception ex)
             {
-                if (ix.DebugLevel >= 5)
+                if (ix.DebugLevel >= ix.Verbocity.Full)
                 {
                     Console.WriteLine(ex.ToString());
                     Console.WriteLine("Failed Loading Configuration File: '" + xml_file_name + "'");
@@ -290,7 +290,7 @@ namespace LocationEngine
                         }
                         else
                         {
-                            if (ix.DebugLevel >= 1)
+                            if (ix.DebugLevel >= ix.Verbocity.Minimal)
                             {
                                 Console.WriteLine("INFO: XML TxIPAddress is missing or not valid, using default " + TxIPAddress);
                             }
@@ -298,12 +298,12 @@ namespace LocationEngine
                     }
                     catch
                     {
-                        if (ix.DebugLevel >= 1)
+                        if (ix.DebugLevel >= ix.Verbocity.Minimal)
                         {
                             Console.WriteLine("INFO: XML TxIPAddress is missing or not valid, using default " + TxIPAddress);
                         }
                     }
-                    if (ix.DebugLevel >= 1)
+                    if (ix.DebugLevel >= ix.Verbocity.Minimal)
                     {
                         Console.WriteLine("Using Transmit IP Address = " + TxIPAddress);
                     }
@@ -318,7 +318,7 @@ namespace LocationEngine
                         }
                         else
                         {
-                            if (ix.DebugLevel >= 1)
+                            if (ix.DebugLevel >= ix.Verbocity.Minimal)
                             {
                                 Console.WriteLine("INFO: XML LogIPAddress is missing or not valid, using default " + LogIPAddress);
                             }
@@ -326,12 +326,12 @@ namespace LocationEngine
                     }
                     catch
                     {
-                        if (ix.DebugLevel >= 1)
+                        if (ix.DebugLevel >= ix.Verbocity.Minimal)
                         {
                             Console.WriteLine("INFO: XML LogIPAddress is missing or not valid, using default " + LogIPAddress);
                         }
                     }
-                    if (ix.DebugLevel >= 1)
+                    if (ix.DebugLevel >= ix.Verbocity.Minimal)
                     {
                         Console.WriteLine("Using Debug IP Address = " + LogIPAddress);
                     }
@@ -345,7 +345,7 @@ namespace LocationEngine
                         }
                         else
                         {
-                            if (ix.DebugLevel >= 1)
+                            if (ix.DebugLevel >= ix.Verbocity.Minimal)
                             {
                                 Console.WriteLine("INFO: XML RxPort is missing or not a number, using default " + RxPort);
                             }
@@ -353,12 +353,12 @@ namespace LocationEngine
                     }
                     catch
                     {
-                        if (ix.DebugLevel >= 1)
+                        if (ix.DebugLevel >= ix.Verbocity.Minimal)
                         {
                             Console.WriteLine("INFO: XML RxPort is missing or not a number, using default " + RxPort);
                         }
                     }
-                    if (ix.DebugLevel >= 1)
+                    if (ix.DebugLevel >= ix.Verbocity.Minimal)
                     {
                         Console.WriteLine("Using RxPort = " + RxPort);
                     }
@@ -373,7 +373,7 @@ namespace LocationEngine
                         }
                         else
                         {
-                            if (ix.DebugLevel >= 1)
+                            if (ix.DebugLevel >= ix.Verbocity.Minimal)
                             {
                                 Console.WriteLine("INFO: XML TxPort is missing or not a number, using default " + TxPort);
                             }
@@ -381,12 +381,12 @@ namespace LocationEngine
                     }
                     catch
                     {
-                        if (ix.DebugLevel >= 1)
+                        if (ix.DebugLevel >= ix.Verbocity.Minimal)
                         {
                             Console.WriteLine("INFO: XML TxPort is missing or not a number, using default " + TxPort);
                         }
                     }
-                    if (ix.DebugLevel >= 1)
+                    if (ix.DebugLevel >= ix.Verbocity.Minimal)
                     {
                         Console.WriteLine("Using TxPort = " + TxPort);
                     }
@@ -400,7 +400,7 @@ namespace LocationEngine
                         }
                         else
                         {
-                            if (ix.DebugLevel >= 1)
+                            if (ix.DebugLevel >= ix.Verbocity.Minimal)
                             {
                                 Console.WriteLine("INFO: XML LogPort is missing or not a number, using default " + LogPort);
                             }
@@ -408,12 +408,12 @@ namespace LocationEngine
                     }
                     catch
                     {
-                        if (ix.DebugLevel >= 1)
+                        if (ix.DebugLevel >= ix.Verbocity.Minimal)
                         {
                             Console.WriteLine("INFO: XML LogPort is missing or not a number, using default " + LogPort);
                         }
                     }
-                    if (ix.DebugLevel >= 1)
+                    if (ix.DebugLevel >= ix.Verbocity.Minimal)
                     {
                         Console.WriteLine("Using LogPort = " + LogPort);
                     }
@@ -428,7 +428,7 @@ namespace LocationEngine
                         }
                         else
                         {
-                            if (ix.DebugLevel >= 1)
+                            if (ix.DebugLevel >= ix.Verbocity.Minimal)
                             {
                                 Console.WriteLine("INFO: XML LogCLM is missing or not a number, using default " + LogCLM);
                             }
@@ -436,12 +436,12 @@ namespace LocationEngine
                     }
                     catch
                     {
-                        if (ix.DebugLevel >= 1)
+                        if (ix.DebugLevel >= ix.Verbocity.Minimal)
                         {
                             Console.WriteLine("INFO: XML LogCLM is missing or not a number, using default " + LogCLM);
                         }
                     }
-                    if (ix.DebugLevel >= 1)
+                    if (ix.DebugLevel >= ix.Verbocity.Minimal)
                     {
                         Console.WriteLine("Using LogCLM = " + LogCLM);
                     }
@@ -455,7 +455,7 @@ namespace LocationEngine
                         }
                         else
                         {
-                            if (ix.DebugLevel >= 1)
+                            if (ix.DebugLevel >= ix.Verbocity.Minimal)
                             {
                                 Console.WriteLine("INFO: XML LogPLM is missing or not a number, using default " + LogPLM);
                             }
@@ -463,12 +463,12 @@ namespace LocationEngine
                     }
                     catch
                     {
-                        if (ix.DebugLevel >= 1)
+                        if (ix.DebugLevel >= ix.Verbocity.Minimal)
                         {
                             Console.WriteLine("INFO: XML LogPLM is missing or not a number, using default " + LogPLM);
                         }
                     }
-                    if (ix.DebugLevel >= 1)
+                    if (ix.DebugLevel >= ix.Verbocity.Minimal)
                     {
                         Console.WriteLine("Using LogPLM = " + LogPLM);
                     }
@@ -483,7 +483,7 @@ namespace LocationEngine
                         }
                         else
                         {
-                            if (ix.DebugLevel >= 1)
+                            if (ix.DebugLevel >= ix.Verbocity.Minimal)
                             {
                                 Console.WriteLine("INFO: XML LogAll is missing or not a number, using default " + LogAll);
                             }
@@ -491,12 +491,12 @@ namespace LocationEngine
                     }
                     catch
                     {
-                        if (ix.DebugLevel >= 1)
+                        if (ix.DebugLevel >= ix.Verbocity.Minimal)
                         {
                             Console.WriteLine("INFO: XML LogAll is missing or not a number, using default " + LogAll);
                         }
                     }
-                    if (ix.DebugLevel >= 1)
+                    if (ix.DebugLevel >= ix.Verbocity.Minimal)
                     {
                         Console.WriteLine("Using LogAll = " + LogAll);
                     }
@@ -532,7 +532,7 @@ namespace LocationEngine
             catch (Exception ex)
             {
                 return_status = 0;
-                if (ix.DebugLevel >= 1)
+                if (ix.DebugLevel >= ix.Verbocity.Minimal)
                 {
                     Console.WriteLine(ex.ToString());
                 }
@@ -573,7 +573,7 @@ namespace LocationEngine
         /// </summary>
         public void ListenThread()
         {
-            if (ix.DebugLevel >= 4)
+            if (ix.DebugLevel >= ix.Verbocity.High)
             {
                 Console.WriteLine("Starting 'ReceiveData' thread...\n");
             }
@@ -607,7 +607,7 @@ namespace LocationEngine
                         }
                         catch (Exception e)
                         {
-                            if (ix.DebugLevel >= 1)
+                            if (ix.DebugLevel >= ix.Verbocity.Minimal)
                             {
                                 Console.WriteLine(e.ToString());
                             }
@@ -621,7 +621,7 @@ namespace LocationEngine
             }
             catch (Exception e)
             {
-                if (ix.DebugLevel >= 1)
+                if (ix.DebugLevel >= ix.Verbocity.Minimal)
                 {
                     Console.WriteLine(e.ToString());
                 }
@@ -640,7 +640,7 @@ namespace LocationEngine
         {
             if (message.Length > 0)
             {
-                if (ix.DebugLevel >= 1)
+                if (ix.DebugLevel >= ix.Verbocity.Minimal)
                 {
                     Console.Write(".");
                 }
@@ -651,7 +651,7 @@ namespace LocationEngine
                             byte[] response = ixmsg.ProcessHeartBeatMessage(message);
                             if (response != null)
                             {
-                                if (ix.DebugLevel >= 5)
+                                if (ix.DebugLevel >= ix.Verbocity.Full)
                                 {
                                     Console.WriteLine("heartbeat: " + response.Length);
                                 }
@@ -659,7 +659,7 @@ namespace LocationEngine
                             }
                             else
                             {
-                                if (ix.DebugLevel >= 1)
+                                if (ix.DebugLevel >= ix.Verbocity.Minimal)
                                 {
                                     Console.WriteLine("heartbeat: FAIL\n");
                                 }
@@ -668,7 +668,7 @@ namespace LocationEngine
                         }
                     case ixmsg.msg_TYPE_COMPUTE_LOCATION:
                         {
-                            if (ix.DebugLevel >= 5)
+                            if (ix.DebugLevel >= ix.Verbocity.Full)
                             {
                                 Console.WriteLine("ComputeLocationMessage");
                             }
@@ -681,7 +681,7 @@ namespace LocationEngine
                         }
                     case ixmsg.msg_TYPE_PUBLISH_LOCATION:
                         {
-                            if (ix.DebugLevel >= 5)
+                            if (ix.DebugLevel >= ix.Verbocity.Full)
                             {
                                 Console.WriteLine("PublishLocationMessage");
                             }
@@ -689,7 +689,7 @@ namespace LocationEngine
                         }
                     case ixmsg.msg_TYPE_NOTIFY_STATUS:
                         {
-                            if (ix.DebugLevel >= 5)
+                            if (ix.DebugLevel >= ix.Verbocity.Full)
                             {
                                 Console.WriteLine("NotifyEventMessage");
                             }
@@ -698,14 +698,14 @@ namespace LocationEngine
                     case ixmsg.msg_TYPE_CONFIG_UPDATE:
                         {
                             // When the message is the configuration update message received from the Manager, we will reload the configuration.
-                            if (ix.DebugLevel >= 5)
+                            if (ix.DebugLevel >= ix.Verbocity.Full)
                             {
                                 Console.WriteLine("ConfigUpdateMessage");
                             }
                             String new_config_file = ixmsg.ProcessConfigurationUpdateMessage(message);
                             if (new_config_file != null)
                             {
-                                if (ix.DebugLevel >= 5)
+                                if (ix.DebugLevel >= ix.Verbocity.Full)
                                 {
                                     Console.WriteLine("ConfigUpdate: " + new_config_file.Length
                                         + " String: '" + new_config_file + "'");
@@ -714,7 +714,7 @@ namespace LocationEngine
                             }
                             else
                             {
-                                if (ix.DebugLevel >= 1)
+                                if (ix.DebugLevel >= ix.Verbocity.Minimal)
                                 {
                                     Console.WriteLine("ConfigUpdate: FAIL\n");
                                 }
@@ -723,7 +723,7 @@ namespace LocationEngine
                         }
                     default:
                         {
-                            if (ix.DebugLevel >= 1)
+                            if (ix.DebugLevel >= ix.Verbocity.Minimal)
                             {
                                 Console.WriteLine("Unexpected message igonred");
                             }
@@ -743,7 +743,7 @@ namespace LocationEngine
         {
             if (message.Length < ixmsg.index_CLM_MSG_ANCHOR_COUNT)
             {
-                if (ix.DebugLevel >= 1)
+                if (ix.DebugLevel >= ix.Verbocity.Minimal)
                 {
                     Console.WriteLine("ParseComputeLocationMessage(),FAIL,msg too short");
                 }
@@ -806,7 +806,7 @@ namespace LocationEngine
                     msg = String.Format("Warning: Use RSSI no GPS");
                 }
 
-                if (ix.DebugLevel >= 4)
+                if (ix.DebugLevel >= ix.Verbocity.High)
                 {
                     Console.WriteLine(msg);
                 }
@@ -821,7 +821,7 @@ namespace LocationEngine
                 }
             }
 
-            if (ix.DebugLevel >= 5)
+            if (ix.DebugLevel >= ix.Verbocity.Full)
             {
                 Console.WriteLine("PUBLISH length: " + out_message.Length);
             }
@@ -870,7 +870,7 @@ namespace LocationEngine
             }
             catch (Exception e)
             {
-                if (ix.DebugLevel >= 1)
+                if (ix.DebugLevel >= ix.Verbocity.Minimal)
                 {
                     Console.WriteLine(e.ToString());
                 }
@@ -898,7 +898,7 @@ namespace LocationEngine
             }
             catch (Exception e)
             {
-                if (ix.DebugLevel >= 1)
+                if (ix.DebugLevel >= ix.Verbocity.Minimal)
                 {
                     Console.WriteLine(e.ToString());
                 }

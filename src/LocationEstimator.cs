@@ -295,7 +295,7 @@ namespace LocationEngine
 
             if (n_anchors == 0)
             {
-                if (ix.DebugLevel >= 5)
+                if (ix.DebugLevel >= ix.Verbocity.Full)
                 {
                     Console.WriteLine("*** WARNING: EstimateLocation() -- underdetermined system.");
                 }
@@ -304,7 +304,7 @@ namespace LocationEngine
 
             else if (n_anchors == 1)
             {
-                if (ix.DebugLevel >= 5)
+                if (ix.DebugLevel >= ix.Verbocity.Full)
                 {
                     Console.WriteLine("*** WARNING: EstimateLocation() -- One anchor only");
                 }
@@ -327,7 +327,7 @@ namespace LocationEngine
 
                 if (wtot == 0.0)
                 {
-                    if (ix.DebugLevel >= 5)
+                    if (ix.DebugLevel >= ix.Verbocity.Full)
                     {
                         Console.WriteLine("*** WARNING: EstimateLocation() -- Anchor weights 0.");
                     }
@@ -338,7 +338,7 @@ namespace LocationEngine
                     w0 /= wtot;
                     w1 /= wtot;
 
-                    if (ix.DebugLevel >= 5)
+                    if (ix.DebugLevel >= ix.Verbocity.Full)
                     {
                         Console.WriteLine("*** WARNING: EstimateLocation() -- Two anchors only.  Weight factors {0:f2} and {1:f2}", w0, w1);
                     }

@@ -186,7 +186,7 @@ namespace LocationEngine
                 return null;
             }
 
-            if (ix.DebugLevel >= 5)
+            if (ix.DebugLevel >= ix.Verbocity.Full)
             {
                 Console.WriteLine("ProcessHeartBeatMessage()\n");
             }
@@ -212,7 +212,7 @@ namespace LocationEngine
                 return null;
             }
 
-            if (ix.DebugLevel >= 5)
+            if (ix.DebugLevel >= ix.Verbocity.Full)
             {
                 Console.WriteLine("ProcessConfigurationUpdateMessage()\n");
             }

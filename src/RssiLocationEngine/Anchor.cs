@@ -66,7 +66,7 @@ namespace LocationEngine
 			this.tx_power           = tx_power;
 			tx_power_bias           = default_tx_power - this.tx_power;
 
-			if ( ix.DebugLevel>=5)
+			if ( ix.DebugLevel>=ix.Verbocity.Full)
 				Console.WriteLine( "Anchor: 0x{0:X}, Adding Bias: {1}", this.anchor_id, tx_power_bias );
 		}
 

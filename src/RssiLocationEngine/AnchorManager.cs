@@ -172,7 +172,7 @@ namespace LocationEngine
 				}
 				catch ( FormatException ) 
 				{
-					if ( ix.DebugLevel>=1) Console.WriteLine( "mac_string = {0} is not a number.", mac_string );
+					if ( ix.DebugLevel>=ix.Verbocity.Minimal) Console.WriteLine( "mac_string = {0} is not a number.", mac_string );
 					continue;
 				}
 
@@ -180,7 +180,7 @@ namespace LocationEngine
 				double  txPower;
 				if ( !Double.TryParse(tx_power_string, out txPower ) )
 				{
-					if ( ix.DebugLevel>=1) Console.WriteLine( "tx_power_string = {0} is not a number.", tx_power_string );
+					if ( ix.DebugLevel>=ix.Verbocity.Minimal) Console.WriteLine( "tx_power_string = {0} is not a number.", tx_power_string );
 					continue;
 				}
 				
@@ -189,19 +189,19 @@ namespace LocationEngine
 				double dist, dists, distz;
 				if ( !Double.TryParse(coordElmt.GetAttribute( "x" ), out dist ) )
 				{
-					if ( ix.DebugLevel>=5) Console.WriteLine( "Illegal x coordinate {0}",
+					if ( ix.DebugLevel>=ix.Verbocity.Full) Console.WriteLine( "Illegal x coordinate {0}",
 						                                        coordElmt.GetAttribute( "x" ) );
 					continue;
 				}
 				if ( !Double.TryParse(coordElmt.GetAttribute( "y" ), out dists ) )
 				{
-					if ( ix.DebugLevel>=1) Console.WriteLine( "Illegal y coordinate {0}",
+					if ( ix.DebugLevel>=ix.Verbocity.Minimal) Console.WriteLine( "Illegal y coordinate {0}",
 						                                        coordElmt.GetAttribute( "y" ) );
 					continue;
 				}
 				if ( !Double.TryParse(coordElmt.GetAttribute( "z" ), out distz ) )
 				{
-					if ( ix.DebugLevel>=5) Console.WriteLine( "Illegal z coordinate {0}",
+					if ( ix.DebugLevel>=ix.Verbocity.Full) Console.WriteLine( "Illegal z coordinate {0}",
 						                                        coordElmt.GetAttribute( "z" ) );
 					continue;
 				}
@@ -209,7 +209,7 @@ namespace LocationEngine
 				Coordinates  coords = new Coordinates(dist,dists,distz);
 
 				// The anchors may be assigned tx powers that are different than the standard 20.
-				if ( ix.DebugLevel>=5)
+				if ( ix.DebugLevel>=ix.Verbocity.Full)
 					Console.WriteLine( "ID {0:x12}: {1},  pwr= {2}", anchor_id, coords, txPower );
 					
 				AddAnchor( new Anchor(anchor_id, bounding_box_adder, coords, rssi_distance_map, txPower ) );
@@ -239,23 +239,23 @@ namespace LocationEngine
 			double distance_scale;
 			if ( !Double.TryParse(distance_scale_string, out distance_scale ) )
 			{
-				if ( ix.DebugLevel>=1) Console.WriteLine( "distance_scale_string = {0} is not a number.", distance_scale_string );
+				if ( ix.DebugLevel>=ix.Verbocity.Minimal) Console.WriteLine( "distance_scale_string = {0} is not a number.", distance_scale_string );
 				Notify.BadXml( string.Format( "GetBoundingBoxAdder(): not a number '{0}'.  Scale = 1.0 used.", distance_scale_string ) );
 				distance_scale = 1.0;
 			}
 
-			if ( ix.DebugLevel>=5) Console.WriteLine( "Found distance_scale = " + distance_scale);
+			if ( ix.DebugLevel>=ix.Verbocity.Full) Console.WriteLine( "Found distance_scale = " + distance_scale);
 
 			string rssi_variance_string = root_config.GetAttribute( "rssi_variance" );
 			if ( !Double.TryParse(rssi_variance_string, out rssi_variance_per_sq_meter ) )
 			{
-				if ( ix.DebugLevel>=1) Console.WriteLine( "rssi_variance_string = {0} is not a number.", rssi_variance_string );
+				if ( ix.DebugLevel>=ix.Verbocity.Minimal) Console.WriteLine( "rssi_variance_string = {0} is not a number.", rssi_variance_string );
 				Notify.BadXml( string.Format( "GetBoundingBoxAdder(): not a number '{0}'.  Rssi variance = {1} used.",
 					                            rssi_variance_string, _rssi_variance_per_sq_meter ) );
 				rssi_variance_per_sq_meter = _rssi_variance_per_sq_meter;
 			}
 
-			if ( ix.DebugLevel>=5) Console.WriteLine( "Found rssi_variance = " + rssi_variance_per_sq_meter);
+			if ( ix.DebugLevel>=ix.Verbocity.Full) Console.WriteLine( "Found rssi_variance = " + rssi_variance_per_sq_meter);
 
 			string distance_units_string = root_config.GetAttribute( "distance_units" );
 
@@ -283,7 +283,7 @@ namespace LocationEngine
 				bounding_box_adder = sq_meter_per_distance;
 			}
 
-		   	if ( ix.DebugLevel>=5) 
+		   	if ( ix.DebugLevel>=ix.Verbocity.Full) 
 				 Console.WriteLine( "Found bounding_box_adder = {0}", bounding_box_adder);
 			return bounding_box_adder;
 		}

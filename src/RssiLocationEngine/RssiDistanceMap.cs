@@ -95,7 +95,7 @@ namespace LocationEngine
 			if ( !ParseCalibrationPoints(l) ) 
 			{
 				distance_map_valid = false;
-				if ( ix.DebugLevel>=1) Notify.BadXml( "RssiDistanceMap() -- bad calibration data" );
+				if ( ix.DebugLevel>=ix.Verbocity.Minimal) Notify.BadXml( "RssiDistanceMap() -- bad calibration data" );
 				ResetParameters();
 				ClearSamples();
 			}
@@ -124,21 +124,21 @@ namespace LocationEngine
 
 				if ( !double.TryParse( dist_string, out distance ) ) 
 				{
-					if ( ix.DebugLevel>=1) Console.WriteLine( "dist_string = {0} is not a number.", dist_string );
+					if ( ix.DebugLevel>=ix.Verbocity.Minimal) Console.WriteLine( "dist_string = {0} is not a number.", dist_string );
 					success = false;
 					continue;
 				}
 
 				if ( !double.TryParse( rssi_string, out rssi ) ) 
 				{
-					if ( ix.DebugLevel>=1) Console.WriteLine( "rssi_string = {0} is not a number.", rssi_string );
+					if ( ix.DebugLevel>=ix.Verbocity.Minimal) Console.WriteLine( "rssi_string = {0} is not a number.", rssi_string );
 					success = false;
 					continue;
 				}
 
 				distance *= dist_scale;
 
-				if ( ix.DebugLevel>=5) Console.WriteLine( "d= {0}, r= {1}", distance, rssi );
+				if ( ix.DebugLevel>=ix.Verbocity.Full) Console.WriteLine( "d= {0}, r= {1}", distance, rssi );
 				
 				try
 				{	
@@ -146,7 +146,7 @@ namespace LocationEngine
 				}
 				catch ( InvalidSampleException ) 
 				{
-					if ( ix.DebugLevel>=1) Notify.BadXml( "ParseCalibrationPoints() -- Invalid calibration point in the XML config file.  No valid RSSI Distance Map.");
+					if ( ix.DebugLevel>=ix.Verbocity.Minimal) Notify.BadXml( "ParseCalibrationPoints() -- Invalid calibration point in the XML config file.  No valid RSSI Distance Map.");
 					return false;
 				}
 			}
@@ -167,12 +167,12 @@ namespace LocationEngine
 			double distance_scale;
 			if ( !Double.TryParse(distance_scale_string, out distance_scale ) )
 			{
-				if ( ix.DebugLevel>=1) Console.WriteLine( "distance_scale_string = {0} is not a number.", distance_scale_string );
+				if ( ix.DebugLevel>=ix.Verbocity.Minimal) Console.WriteLine( "distance_scale_string = {0} is not a number.", distance_scale_string );
 				Notify.BadXml( string.Format( "GetDistanceScale(): not a number '{0}'.  Scale = 1.0 used.", distance_scale_string ) );
 				distance_scale = 1.0;
 			}
 
-			if ( ix.DebugLevel>=5) Console.WriteLine( "Found distance_scale = " + distance_scale);
+			if ( ix.DebugLevel>=ix.Verbocity.Full) Console.WriteLine( "Found distance_scale = " + distance_scale);
 			return distance_scale;
 		}
 

@@ -29,7 +29,7 @@ namespace LocationEngine
             this.tx_power = tx_power;
             this.rssi_adjusted_for_ap_fixed_txpower = rssi + (int)anchor.tx_power_bias;
 
-            if (ix.DebugLevel >= 5)
+            if (ix.DebugLevel >= ix.Verbocity.Full)
                 System.Console.WriteLine("Adding Bias: {0}, old rssi: {1}, adjusted RSSI: {2}", anchor.tx_power_bias, rssi, rssi_adjusted_for_ap_fixed_txpower);
 
             this.estimated_distance = this.anchor.GetDistance((int)rssi_adjusted_for_ap_fixed_txpower, tx_power);

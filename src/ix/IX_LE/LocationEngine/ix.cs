@@ -100,11 +100,11 @@ namespace LocationEngine
             
             for (int i = index; i < index + count; i++)
             {
-                if (buffer[i] <= 0x0F && DebugLevel >= 5)
+                if (buffer[i] <= 0x0F && DebugLevel >= ix.Verbocity.Full)
                 {
                     System.Console.Write("0{0:x}", buffer[i]);
                 }
-                else if (DebugLevel >= 5) // > 0x0F
+                else if (DebugLevel >= ix.Verbocity.Full) // > 0x0F
                 {
                     System.Console.Write("{0:x}", buffer[i]);
                 }
@@ -123,7 +123,7 @@ namespace LocationEngine
         {
             if (buffer_1.Length != buffer_2.Length)
             {
-                if (DebugLevel >= 5)
+                if (DebugLevel >= ix.Verbocity.Full)
                 {
                     String error = String.Format(
                         "Different length: {0} != {1}.", 
@@ -137,7 +137,7 @@ namespace LocationEngine
             {
                 if (buffer_1[i] != buffer_2[i])
                 {
-                    if (DebugLevel >= 5)
+                    if (DebugLevel >= ix.Verbocity.Full)
                     {
                         String error = String.Format(
                             "Buffers are different starting at " +
@@ -192,7 +192,7 @@ namespace LocationEngine
 
                 filename = filepath_2;
             }
-            if (ix.DebugLevel >= 1)
+            if (ix.DebugLevel >= ix.Verbocity.Minimal)
                 Console.WriteLine("ConfigFile: '" + filename + "'");
 
             return filename;
