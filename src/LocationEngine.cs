@@ -14,9 +14,9 @@ namespace LocationEngine
 
         private String version_string = "Version:'14.10.15.1'"; // Version 
         private enum EngineState { ready = 0, no_gps_cartesian_conversion = 1, no_rssi_engine = 2, bad_configuration = 3, not_initialized = 4};
-        private byte ServiceState = 1;
+        private byte ServiceState = ix.ServiceStop;
 
-        private String config_file_name = "."; // keep in case  command specifies bad configuration xml file 
+        private String config_file_name = ix.UninitializedConfigFileName; // keep in case  command specifies bad configuration xml file 
         private XmlDocument xml_configuration;
 
         private AnchorManager anchor_manager;
@@ -45,7 +45,7 @@ namespace LocationEngine
                 {
                     Console.WriteLine("WARNING: ConfigFileUninitialized: \".\"");
                 }
-                SetConfigFileString(".");
+                SetConfigFileString(ix.UninitializedConfigFileName);
             }
 
             if (ix.DebugLevel >= ix.Verbocity.Minimal)
@@ -54,7 +54,7 @@ namespace LocationEngine
             }
 
             LoadConfiguration(config_file_name);
-            ServiceState = 3;
+            ServiceState = ix.ServiceRun;
         }
 
 
@@ -143,7 +143,7 @@ namespace LocationEngine
             byte[] message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_STOPPED);
             SendMessage(message);
 
-            return (ServiceState = 1);
+            return (ServiceState = ix.ServiceStop);
         }
 
         /// <summary>
@@ -154,7 +154,7 @@ namespace LocationEngine
         {
             ListenThread();
 
-            return (ServiceState = 3);
+            return (ServiceState = ix.ServiceRun);
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace LocationEngine
             byte[] message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_PAUSED);
             SendMessage(message);
 
-            return (ServiceState = 4);
+            return (ServiceState = ix.ServicePause);
         }
 
         /// <summary>
@@ -178,7 +178,7 @@ namespace LocationEngine
             byte[] message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_RESUMED);
             SendMessage(message);
 
-            return (ServiceState = 3);
+            return (ServiceState = ix.ServiceRun);
         }
 
 
@@ -197,7 +197,7 @@ namespace LocationEngine
 
             receive_thread.Abort();
             Thread.Sleep(100);
-            return (ServiceState = 5);
+            return (ServiceState = ix.ServiceShutdown);
         }
 
         #endregion
@@ -222,7 +222,7 @@ namespace LocationEngine
                     Console.WriteLine("Load config file '<null>' FAIL, file does not exist - no change");
                 }
 
-                byte[] g_message = NotifyStatusMessage.BuildNotifyStatusMessage(18, "<null>");
+                byte[] g_message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_NOT_FOUND, "<null>");
                 SendMessage(g_message);
                 return (0);
             }
@@ -232,7 +232,7 @@ namespace LocationEngine
             try
             {
                 FileInfo fi = new FileInfo(xml_file_name);
-                if (!fi.Exists || xml_file_name == ".") // missing file or unset file name 
+                if (!fi.Exists || xml_file_name == ix.UninitializedConfigFileName) // missing file or unset file name 
                 {
                     ix.WriteServiceLogEntry("Load config file '" + xml_file_name + "' FAIL, file does not exist - no change");
                     if (ix.DebugLevel >= ix.Verbocity.Minimal)
@@ -240,7 +240,7 @@ namespace LocationEngine
                         Console.WriteLine("Load config file '" + xml_file_name + "' FAIL, file does not exist - no change");
                     }
                     
-                    byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(18, xml_file_name);
+                    byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_NOT_FOUND, xml_file_name);
                     SendMessage(r_message);
                     return (0);
                 }
@@ -261,7 +261,7 @@ namespace LocationEngine
                     Console.WriteLine("Failed Loading Configuration File: '" + xml_file_name + "'");
                 }
 
-                byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(18, xml_file_name);
+                byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_NOT_FOUND, xml_file_name);
                 SendMessage(r_message);
                 return (0);
             }
@@ -599,7 +599,7 @@ namespace LocationEngine
                 {
                     IPEndPoint start = new IPEndPoint(IPAddress.Any, 0);
                     byte[] message = udp.Receive(ref start);
-                    if (ServiceState == 3)
+                    if (ServiceState == ix.ServiceRun)
                     {
                         try
                         {
