@@ -35,7 +35,7 @@ namespace LocationEngine
 
         public ComputeLocationMessage(byte[] message, AnchorManager anchor_manager)
         {
-            if (message.Length < 24)
+            if (message.Length < ixmsg.index_CLM_MSG_ANCHOR_COUNT)
             {
                 if (ix.DebugLevel >= ix.Verbocity.Minimal)
                 {
@@ -56,14 +56,14 @@ namespace LocationEngine
                 Console.WriteLine("ComputeLocationMessage(): CLM length {0} not matching message length {1}", this.length, message.Length);
             }
 
-            this.version = message[4];
-            this.dev_id = ixmsg.GetMacId(message, 5);
-            this.sequence_number = ixmsg.GetUInt32(message, 11);
-            this.timestamp = ixmsg.GetUInt64(message, 15);
+            this.version = message[ixmsg.index_CLM_MSG_VERSION];
+            this.dev_id = ixmsg.GetMacId(message, ixmsg.index_CLM_MSG_MAC_ADDR);
+            this.sequence_number = ixmsg.GetUInt32(message, ixmsg.index_CLM_MSG_SEQUENCE_NUMBER);
+            this.timestamp = ixmsg.GetUInt64(message, ixmsg.index_CLM_MSG_TIMESTAMP);
 
-            this.clm_type = message[23];
-            bool gps_present = ((this.clm_type & 0x01) == 0x01);
-            bool ssr_present = ((this.clm_type & 0x02) == 0x02);
+            this.clm_type = message[ixmsg.index_CLM_MSG_TYPE_SUBFIELD];
+            bool gps_present = ((this.clm_type & ixmsg.bit_CLM_HAS_GPS_DATA) == ixmsg.bit_CLM_HAS_GPS_DATA);
+            bool ssr_present = ((this.clm_type & ixmsg.bit_CLM_HAS_RSSI_DATA) == ixmsg.bit_CLM_HAS_RSSI_DATA);
 
             if (gps_present)
             {
@@ -94,8 +94,8 @@ namespace LocationEngine
                 }
                 else
                 {
-                    index_of_anchor_ssr_count = 24;
-                    index_of_anchor_id_set = 25;
+                    index_of_anchor_ssr_count = ixmsg.index_CLM_MSG_ANCHOR_COUNT;
+                    index_of_anchor_id_set = ixmsg.index_CLM_MSG_ANCHOR_SAMPLES;
                 }
 
                 if (message.Length <= index_of_anchor_ssr_count)
@@ -135,7 +135,7 @@ namespace LocationEngine
 
             byte[] new_message = BuildLocationMessage_CommonNoUsefulEstimate();
 
-            new_message[24] = 0x80;
+            new_message[ixmsg.index_PLM_MSG_ESTIMATE_METHOD_SUBFIELD] = ixmsg.bit_PLM_ESTIMATE_METHOD_NO_USEFUL_ESTIMATE;
 
             return new_message;
         }
@@ -160,11 +160,11 @@ namespace LocationEngine
 
             byte[] new_message = BuildLocationMessage_Common();
 
-            new_message[24] = 0x20; //Type
+            new_message[ixmsg.index_PLM_MSG_ESTIMATE_METHOD_SUBFIELD] = ixmsg.bit_PLM_ESTIMATE_METHOD_GPS; //Type
 
             Coordinates zero = new Coordinates();
 
-            int index = 25; // Skip 1 byte, N
+            int index = ixmsg.index_PLM_MSG_DATA; // Skip 1 byte, N
 
             int count = 0;
 
@@ -175,7 +175,7 @@ namespace LocationEngine
 
                     Coordinates cv_gps = coord_converter.BToACoord(this.gps);
 
-                    new_message[24] |= (0x20 | 0x02);
+                    new_message[ixmsg.index_PLM_MSG_ESTIMATE_METHOD_SUBFIELD] |= (ixmsg.bit_PLM_ESTIMATE_METHOD_GPS | ixmsg.bit_PLM_ESTIMATE_METHOD_ENG_UNITS_CARTESIAN);
 
                     count = ixmsg.SetCoordinates(new_message, index, cv_gps);
                     if (count <= 0)
@@ -202,7 +202,7 @@ namespace LocationEngine
 
             if (this.publish_gps)
             {
-                new_message[24] |= (0x20 | 0x01);
+                new_message[ixmsg.index_PLM_MSG_ESTIMATE_METHOD_SUBFIELD] |= (ixmsg.bit_PLM_ESTIMATE_METHOD_GPS | ixmsg.bit_PLM_ESTIMATE_METHOD_ENG_UNITS_GPS);
 
                 count = ixmsg.SetCoordinatesGps(new_message, index, gps);
                 if (count <= 0)
@@ -254,15 +254,15 @@ namespace LocationEngine
 
             LocationEstimate le = tag_manager.EstimateLocation(location_sample, location_estimator);
 
-            new_message[24] = 0x10; //Type
+            new_message[ixmsg.index_PLM_MSG_ESTIMATE_METHOD_SUBFIELD] = ixmsg.bit_PLM_ESTIMATE_METHOD_RSSI; //Type
 
-            Int32 index = 25;  // Skip 1 byte, N
+            Int32 index = ixmsg.index_PLM_MSG_DATA;  // Skip 1 byte, N
 
             Int32 count = 0;
 
             if (this.publish_cartesian)
             {
-                new_message[24] |= (0x10 | 0x02);
+                new_message[ixmsg.index_PLM_MSG_ESTIMATE_METHOD_SUBFIELD] |= (ixmsg.bit_PLM_ESTIMATE_METHOD_RSSI | ixmsg.bit_PLM_ESTIMATE_METHOD_ENG_UNITS_CARTESIAN);
 
                 count = ixmsg.SetCoordinates(new_message, index, le.estimated_coordinates);
                 if (count <= 0)
@@ -288,7 +288,7 @@ namespace LocationEngine
 
             if (this.publish_gps && coord_conv_ok == true)
             {
-                new_message[24] |= (0x10 | 0x01);
+                new_message[ixmsg.index_PLM_MSG_ESTIMATE_METHOD_SUBFIELD] |= (ixmsg.bit_PLM_ESTIMATE_METHOD_RSSI | ixmsg.bit_PLM_ESTIMATE_METHOD_ENG_UNITS_GPS);
 
                 Coordinates cv_g;
 
@@ -321,10 +321,10 @@ namespace LocationEngine
             {
                 Coordinates zero = new Coordinates();
 
-                new_message[24] |= (0x10 | 0x01);
+                new_message[ixmsg.index_PLM_MSG_ESTIMATE_METHOD_SUBFIELD] |= (ixmsg.bit_PLM_ESTIMATE_METHOD_RSSI | ixmsg.bit_PLM_ESTIMATE_METHOD_ENG_UNITS_GPS);
                 byte erase_0x10 = 0x10;
-                new_message[24] &= (byte)~erase_0x10; // remove 0x10 from the type, ugly kluge
-                new_message[24] |= 0x40; // indicate that gps is auxiliary
+                new_message[ixmsg.index_PLM_MSG_ESTIMATE_METHOD_SUBFIELD] &= (byte)~erase_0x10; // remove 0x10 from the type, ugly kluge
+                new_message[ixmsg.index_PLM_MSG_ESTIMATE_METHOD_SUBFIELD] |= ixmsg.bit_PLM_ESTIMATE_METHOD_BLENDED_GPS_RSSI; // indicate that gps is auxiliary
 
                 count = ixmsg.SetCoordinatesGps(new_message, index, gps);
                 if (count <= 0)
@@ -354,7 +354,7 @@ namespace LocationEngine
         private Coordinates ExtractGps(byte[] message)
         {
             Coordinates g;
-            Int32 i = 24;
+            Int32 i = ixmsg.index_CLM_MSG_GPS_SAMPLE;
 
             float n = ixmsg.GetFloat(message, i);
             i += sizeof(float);
@@ -383,7 +383,7 @@ namespace LocationEngine
                 return 0;
             }
 
-            Int32 available_tuples = Math.Max(0, (message.Length - anchor_index) / 8);
+            Int32 available_tuples = Math.Max(0, (message.Length - anchor_index) / ixmsg.length_CLM_ANCHOR_TUPLE);
             if (tuple_count > available_tuples)
             {
                 if (ix.DebugLevel >= ix.Verbocity.Minimal)
@@ -398,9 +398,9 @@ namespace LocationEngine
             for (Int32 i = 0; i < tuple_count; i++)
             {
                 UInt64 anchor_id = ixmsg.GetMacId(message, anchor_index);
-                SByte rssi = (SByte)ixmsg.GetByte(message, anchor_index + 7);
-                SByte udev_rssi = (SByte)ixmsg.GetByte(message, anchor_index + 6);
-                anchor_index += 8;
+                SByte rssi = (SByte)ixmsg.GetByte(message, anchor_index + ixmsg.index_CLM_ANCHOR_RSSI);
+                SByte udev_rssi = (SByte)ixmsg.GetByte(message, anchor_index + ixmsg.index_CLM_ANCHOR_TX_POWER);
+                anchor_index += ixmsg.length_CLM_ANCHOR_TUPLE;
 
                 Anchor anchor = anchor_manager.GetAnchor(anchor_id);
 
@@ -457,7 +457,7 @@ namespace LocationEngine
 
         private byte[] BuildLocationMessage_Finalize(byte[] in_msg, int length)
         {
-            if (length == 97)
+            if (length == ixmsg.length_PLM_MSG_LENGTH)
             {
                 return in_msg;
             }
@@ -472,8 +472,7 @@ namespace LocationEngine
                 }
 
                 // fill in the length
-                UInt16 l = (UInt16)length;
-                ixmsg.SetUInt16(new_msg, 2, l);
+                ixmsg.SetUInt16(new_msg, ixmsg.index_PLM_MSG_LENGTH, (UInt16)length);
 
                 return new_msg;
             }
@@ -481,27 +480,27 @@ namespace LocationEngine
 
         private byte[] BuildLocationMessage_CommonSingle()
         {
-            byte[] new_message = new byte[61];  // this minimum length without gps
+            byte[] new_message = new byte[ixmsg.length_PLM_MSG_SINGLE_LENGTH];  // this minimum length without gps
 
-            ixmsg.SetUInt16(new_message, 2, 61);
+            ixmsg.SetUInt16(new_message, ixmsg.index_PLM_MSG_LENGTH, ixmsg.length_PLM_MSG_SINGLE_LENGTH);
 
             return BuildLocationMessage_Init(new_message);
         }
 
         private byte[] BuildLocationMessage_CommonNoUsefulEstimate()
         {
-            byte[] new_message = new byte[25];  // this minimum length without gps
+            byte[] new_message = new byte[ixmsg.length_PLM_MSG_NOT_USEFUL_LENGTH];  // this minimum length without gps
 
-            ixmsg.SetUInt16(new_message, 2, 25);
+            ixmsg.SetUInt16(new_message, ixmsg.index_PLM_MSG_LENGTH, ixmsg.length_PLM_MSG_NOT_USEFUL_LENGTH);
 
             return BuildLocationMessage_Init(new_message);
         }
 
         private byte[] BuildLocationMessage_Common()
         {
-            byte[] new_message = new byte[97];
+            byte[] new_message = new byte[ixmsg.length_PLM_MSG_LENGTH];
 
-            ixmsg.SetUInt16(new_message, 2, 97);
+            ixmsg.SetUInt16(new_message, ixmsg.index_PLM_MSG_LENGTH, ixmsg.length_PLM_MSG_LENGTH);
 
             return BuildLocationMessage_Init(new_message);
         }
@@ -509,13 +508,13 @@ namespace LocationEngine
         private byte[] BuildLocationMessage_Init(byte[] message)
         {
             message[0] = 0x24;
-            message[1] = 0x03;
-            message[4] = 1;
-            message[23] = 0x14;
+            message[1] = ixmsg.msg_TYPE_PUBLISH_LOCATION;
+            message[ixmsg.index_PLM_MSG_VERSION] = 1;
+            message[ixmsg.index_PLM_MSG_LINK_STRENGTH] = 0x14;
 
-            ixmsg.SetMacId(message, dev_id, 5);
-            ixmsg.SetUInt32(message, 11, sequence_number);
-            ixmsg.SetUInt64(message, 15, timestamp);
+            ixmsg.SetMacId(message, dev_id, ixmsg.index_PLM_MSG_MAC_ADDR);
+            ixmsg.SetUInt32(message, ixmsg.index_PLM_MSG_SEQUENCE_NUMBER, sequence_number);
+            ixmsg.SetUInt64(message, ixmsg.index_PLM_MSG_TIMESTAMP, timestamp);
 
             return message;
         }

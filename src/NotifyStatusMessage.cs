@@ -25,12 +25,12 @@ namespace LocationEngine
             {
                 Console.WriteLine("NotifyStatusMessage: {0}", ExceptionEnumeration);
             }
-            byte[] new_message = new byte[6]; // minimum length without a string value
+            byte[] new_message = new byte[ixmsg.length_NS_MSG_BASE_LENGTH]; // minimum length without a string value
 
             new_message[0] = 0x24;
-            new_message[1] = 0x04;
-            ixmsg.SetUInt16(new_message, 2, 6);
-            ixmsg.SetUInt16(new_message, 4, ExceptionEnumeration);
+            new_message[1] = ixmsg.msg_TYPE_NOTIFY_STATUS;
+            ixmsg.SetUInt16(new_message, ixmsg.index_NS_MSG_LENGTH, ixmsg.length_NS_MSG_BASE_LENGTH);
+            ixmsg.SetUInt16(new_message, ixmsg.index_NS_MSG_VALUE, ExceptionEnumeration);
             
             return new_message;
         }
@@ -44,15 +44,15 @@ namespace LocationEngine
             byte[] string_bytes = Encoding.ASCII.GetBytes(StringPayload);
 
             UInt16 length = (UInt16) string_bytes.Length;
-            length += 6;
+            length += ixmsg.length_NS_MSG_BASE_LENGTH;
             byte[] new_message = new byte[length];
 
             new_message[0] = 0x24;
-            new_message[1] = 0x04;
-            ixmsg.SetUInt16(new_message, 2, length);
-            ixmsg.SetUInt16(new_message, 4, ExceptionEnumeration);
+            new_message[1] = ixmsg.msg_TYPE_NOTIFY_STATUS;
+            ixmsg.SetUInt16(new_message, ixmsg.index_NS_MSG_LENGTH, length);
+            ixmsg.SetUInt16(new_message, ixmsg.index_NS_MSG_VALUE, ExceptionEnumeration);
 
-            ix.CopyBytes(new_message, 6, string_bytes, 0, string_bytes.Length);
+            ix.CopyBytes(new_message, ixmsg.index_NS_MSG_OPTIONAL_VALUE, string_bytes, 0, string_bytes.Length);
             
             return new_message;
         }

@@ -73,7 +73,7 @@ namespace Linfit
 			double epsilon3 = stoppingParameter;
 			int maximumIterations = 7;
 			int returnValue = 2;
-			lm.levenbergmarquardtminimize (2, x.Length, ref par, epsilon1, epsilon2, epsilon3, maximumIterations, ref returnValue);
+			lm.levenbergmarquardtminimize (n_2D, x.Length, ref par, epsilon1, epsilon2, epsilon3, maximumIterations, ref returnValue);
 			if (returnValue < 0)
 				throw new ArgumentException();
 

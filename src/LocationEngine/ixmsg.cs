@@ -171,12 +171,12 @@ namespace LocationEngine
 
         public static ushort GetLength(byte[] message)
         {
-            return GetUInt16(message, 2);
+            return GetUInt16(message, index_MSG_LENGTH);
         }
 
         public static ushort SetLength(byte[] message, ushort value)
         {
-            return SetUInt16(message, 2, value);
+            return SetUInt16(message, index_MSG_LENGTH, value);
         }
 
         public static byte[] ProcessHeartBeatMessage(byte[] message)
