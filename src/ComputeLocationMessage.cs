@@ -44,8 +44,6 @@ namespace LocationEngine
                 return;
             }
 
-            byte get = message[0];
-            get = message[1];
             this.length = ixmsg.GetLength(message);
             if (ix.DebugLevel >= ix.Verbocity.Full)
             {
@@ -292,7 +290,6 @@ namespace LocationEngine
 
                 Coordinates cv_g;
 
-                cv_g = new Coordinates(0, 0, 0);
                 cv_g = coord_converter.AToBCoord(le.estimated_coordinates);
                 count = ixmsg.SetCoordinatesGps(new_message, index, cv_g);
                 if (count <= 0)

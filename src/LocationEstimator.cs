@@ -90,7 +90,6 @@ namespace LocationEngine
             double[] weights = new double[n_anchors];
 
             double[] tagCoordinates = null;
-            double[] tag_coords = null;
 
             // Load data
             for (int i = 0; i < n_anchors; i++)
@@ -108,9 +107,8 @@ namespace LocationEngine
             EstimateLocationPriv(anchorDataCoordinates,
                                  anchorDataDistances,
                                  weights,
-                                 out tag_coords,
+                                 out tagCoordinates,
                                  out info);
-            tagCoordinates = tag_coords;
 
             // If this is a valid solution, convert to class and return it.
             LocationEstimate estimate = new LocationEstimate(new Coordinates(tagCoordinates));

@@ -31,8 +31,7 @@ namespace Linfit
 		///<returns>double array containing the two fitted line parameters</returns>
 		public double[] linfit(double[] x, double[] y)
 		{
-			int i = 1;
-			return linfit(x, y, i);
+			return linfit(x, y, 1);
 		}
 
 		///<summary>Compute line of best fit given incoming data points.</summary>

@@ -194,7 +194,7 @@ namespace LocationEngine
             byte[] hb_response = new byte[length_HB_MSG_ACK];
 
             SetTypeAsAck(hb_response, ixmsg.msg_TYPE_HEARTBEAT, app_ID_LOCATION_ENGINE, app_ID_LOCATION_MANAGER);
-            SetLength(hb_response, (ushort)length_HB_MSG_ACK );
+            SetLength(hb_response, length_HB_MSG_ACK );
             hb_response[index_HB_MSG_STATUS] = value_HB_STATUS_IDLE;
 
             SetUInt16(hb_response, index_HB_MSG_QUEUE, 0xffff);
