@@ -396,7 +396,7 @@ namespace LocationEngine
             {
                 UInt64 anchor_id = ixmsg.GetMacId(message, anchor_index);
                 SByte rssi = (SByte)ixmsg.GetByte(message, anchor_index + ixmsg.index_CLM_ANCHOR_RSSI);
-                SByte udev_rssi = (SByte)ixmsg.GetByte(message, anchor_index + ixmsg.index_CLM_ANCHOR_TX_POWER);
+                SByte tx_power = (SByte)ixmsg.GetByte(message, anchor_index + ixmsg.index_CLM_ANCHOR_TX_POWER);
                 anchor_index += ixmsg.length_CLM_ANCHOR_TUPLE;
 
                 Anchor anchor = anchor_manager.GetAnchor(anchor_id);
@@ -414,7 +414,7 @@ namespace LocationEngine
                     }
                     else
                     {
-                        AnchorRssiSample anchor_rssi_data = new AnchorRssiSample(this.timestamp, rssi, udev_rssi, anchor);
+                        AnchorRssiSample anchor_rssi_data = new AnchorRssiSample(this.timestamp, rssi, tx_power, anchor);
                         anchor_rssi_sample_list.Add(anchor_rssi_data);
                         if (rssi > rssi_cutoff)
                         {

@@ -346,14 +346,14 @@ namespace LocationEngine {
         Console.WriteLine("B1 Delta in Degrees, given - translated");
         Console.WriteLine(deltaPoint.ToStringCsv());
       }
-      Coordinates ErrorMetersLat = this.GPSGetLocalDistanceFromLatLong(
+      Coordinates ErrorMeters1 = this.GPSGetLocalDistanceFromLatLong(
         deltaPoint,
         this.PointB1.y /* lat */, 
         EarthRadiusMeters 
       ); 
       if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("AbsoluteGPSTranslationError in Meters(1):###########################");
-        Console.WriteLine(ErrorMetersLat.ToStringCsv());
+        Console.WriteLine(ErrorMeters1.ToStringCsv());
       }
 
       pointT = this.AToBCoord(this.PointA2);
@@ -384,14 +384,14 @@ namespace LocationEngine {
         Console.WriteLine("B2 Delta in Degrees, given - translated");
         Console.WriteLine(deltaPoint.ToStringCsv());
       }
-      Coordinates ErrorMetersLon = this.GPSGetLocalDistanceFromLatLong(
+      Coordinates ErrorMeters2 = this.GPSGetLocalDistanceFromLatLong(
         deltaPoint,
         this.PointB2.y /* lat */,
         EarthRadiusMeters
       );
       if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("AbsoluteGPSTranslationError in Meters(2):###########################");
-        Console.WriteLine(ErrorMetersLon.ToStringCsv());
+        Console.WriteLine(ErrorMeters2.ToStringCsv());
       }
 
       pointP = this.AToBCoord(this.PointA3);
@@ -422,14 +422,14 @@ namespace LocationEngine {
         Console.WriteLine("B3 Delta in Degrees, given - translated");
         Console.WriteLine(deltaPoint.ToStringCsv());
       }
-      Coordinates ErrorMetersAlt = this.GPSGetLocalDistanceFromLatLong(
+      Coordinates ErrorMeters3 = this.GPSGetLocalDistanceFromLatLong(
         deltaPoint,
         this.PointB3.y /* lat */,
         EarthRadiusMeters
       );
       if (ix.DebugLevel >= ix.Verbocity.Full) {
         Console.WriteLine("AbsoluteGPSTranslationError in Meters(3):###########################");
-        Console.WriteLine(ErrorMetersAlt.ToStringCsv());
+        Console.WriteLine(ErrorMeters3.ToStringCsv());
       }
 
 
@@ -511,9 +511,9 @@ namespace LocationEngine {
       }
       string IdentityTestResultStr1 = string.Format("GeoDelta,OK,meters,");
       IdentityTestResultStr1 +=
-            string.Format("Geo1,x,{0:F1},y,{1:F1},z,{2:F1},",ErrorMetersLat.x, ErrorMetersLat.y, ErrorMetersLat.z) +
-            string.Format("Geo2,x,{0:F1},y,{1:F1},z,{2:F1},",ErrorMetersLon.x, ErrorMetersLon.y, ErrorMetersLon.z) +
-            string.Format("Geo3,x,{0:F1},y,{1:F1},z,{2:F1},",ErrorMetersAlt.x, ErrorMetersAlt.y, ErrorMetersAlt.z) +
+            string.Format("Geo1,x,{0:F1},y,{1:F1},z,{2:F1},",ErrorMeters1.x, ErrorMeters1.y, ErrorMeters1.z) +
+            string.Format("Geo2,x,{0:F1},y,{1:F1},z,{2:F1},",ErrorMeters2.x, ErrorMeters2.y, ErrorMeters2.z) +
+            string.Format("Geo3,x,{0:F1},y,{1:F1},z,{2:F1},",ErrorMeters3.x, ErrorMeters3.y, ErrorMeters3.z) +
             string.Format("input,") +
             string.Format("Geo1,Lon,{0:F6},Lat,{1:F6},Alt,{2:F1},",PointB1.x, PointB1.y, PointB1.z) +
             string.Format("x,{0:F1},y,{1:F1},z,{2:F1},", PointA1.x, PointA1.y, PointA1.z) +
@@ -1178,17 +1178,17 @@ namespace LocationEngine {
       Coordinates TranslatedA = new Coordinates(0, 0, 0);
       Coordinates TranslatedB = new Coordinates(1, 0, 0);
       Coordinates TranslatedC = new Coordinates(0, 1, 0);
-      CoordinateConversionGps foo = new CoordinateConversionGps(A, B, C, TranslatedA, TranslatedB, TranslatedC);
+      CoordinateConversionGps conversion = new CoordinateConversionGps(A, B, C, TranslatedA, TranslatedB, TranslatedC);
       Console.WriteLine("CoordinateConversion:");
-      Console.WriteLine(foo.ToStringCsv());
+      Console.WriteLine(conversion.ToStringCsv());
 
       rotation = 1;
       for (i = 1; i <= 360; i++) {
         TranslatedB = CoordinateConversionGps.Rotate(TranslatedB, rotation);
         TranslatedC = CoordinateConversionGps.Rotate(TranslatedC, rotation);
-        foo = new CoordinateConversionGps(A, B, C, TranslatedA, TranslatedB, TranslatedC);
+        conversion = new CoordinateConversionGps(A, B, C, TranslatedA, TranslatedB, TranslatedC);
         Console.Write(i + ": ");
-        Console.WriteLine(foo.ToStringCsv());
+        Console.WriteLine(conversion.ToStringCsv());
       }
 
       Coordinates Basis1 = new Coordinates(0, 0, 0);

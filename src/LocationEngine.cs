@@ -283,8 +283,8 @@ namespace LocationEngine
                     try
                     {
                         String TxIPStr = list_element.GetAttribute("TxIPAddress");
-                        IPAddress IPAddr_xx;
-                        if (IPAddress.TryParse(TxIPStr, out IPAddr_xx))
+                        IPAddress ParsedIPAddr;
+                        if (IPAddress.TryParse(TxIPStr, out ParsedIPAddr))
                         {
                             TxIPAddress = TxIPStr;
                         }
@@ -311,8 +311,8 @@ namespace LocationEngine
                     try
                     {
                         string LogIPStr = list_element.GetAttribute("LogIPAddress");
-                        IPAddress IPAddr_xx;
-                        if (IPAddress.TryParse(LogIPStr, out IPAddr_xx))
+                        IPAddress ParsedIPAddr;
+                        if (IPAddress.TryParse(LogIPStr, out ParsedIPAddr))
                         {
                             LogIPAddress = LogIPStr;
                         }

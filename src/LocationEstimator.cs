@@ -120,7 +120,7 @@ namespace LocationEngine
         {
             double[] lesser_coordinates = null;
             double[] greater_coordinates = null;
-            double minimum_axix_size = -1.0;
+            double minimum_axis_size = -1.0;
 
             int n_good_anchors = 0;
 
@@ -143,9 +143,9 @@ namespace LocationEngine
                     double[] lesser_anchor_corner = anchor.coordinates.getCoordinates();
                     double[] greater_anchor_corner = anchor.coordinates.getCoordinates();
 
-                    if (minimum_axix_size == -1.0)
+                    if (minimum_axis_size == -1.0)
                     {
-                        minimum_axix_size = anchor.anchor.bounding_box_adder;
+                        minimum_axis_size = anchor.anchor.bounding_box_adder;
                     }
 
                     for (int axis = 0; axis < n_3D; axis++)
@@ -193,11 +193,11 @@ namespace LocationEngine
             {
                 for (int axis = 0; axis < n_3D; axis++)
                 {
-                    if (greater_coordinates[axis] - lesser_coordinates[axis] < minimum_axix_size)
+                    if (greater_coordinates[axis] - lesser_coordinates[axis] < minimum_axis_size)
                     {
                         double middle_of_cube = (greater_coordinates[axis] + lesser_coordinates[axis]) / 2;
-                        greater_coordinates[axis] = middle_of_cube + minimum_axix_size / 2;
-                        lesser_coordinates[axis] = middle_of_cube - minimum_axix_size / 2;
+                        greater_coordinates[axis] = middle_of_cube + minimum_axis_size / 2;
+                        lesser_coordinates[axis] = middle_of_cube - minimum_axis_size / 2;
                     }
                 }
             }

@@ -186,27 +186,27 @@ namespace LocationEngine
 				
 				XmlElement coordElmt = n.SelectSingleNode("CartesianCoordinate") as XmlElement;
 				
-				double dist, dists, distz;
-				if ( !Double.TryParse(coordElmt.GetAttribute( "x" ), out dist ) )
+				double x, y, z;
+				if ( !Double.TryParse(coordElmt.GetAttribute( "x" ), out x ) )
 				{
 					if ( ix.DebugLevel>=ix.Verbocity.Full) Console.WriteLine( "Illegal x coordinate {0}",
 						                                        coordElmt.GetAttribute( "x" ) );
 					continue;
 				}
-				if ( !Double.TryParse(coordElmt.GetAttribute( "y" ), out dists ) )
+				if ( !Double.TryParse(coordElmt.GetAttribute( "y" ), out y ) )
 				{
 					if ( ix.DebugLevel>=ix.Verbocity.Minimal) Console.WriteLine( "Illegal y coordinate {0}",
 						                                        coordElmt.GetAttribute( "y" ) );
 					continue;
 				}
-				if ( !Double.TryParse(coordElmt.GetAttribute( "z" ), out distz ) )
+				if ( !Double.TryParse(coordElmt.GetAttribute( "z" ), out z ) )
 				{
 					if ( ix.DebugLevel>=ix.Verbocity.Full) Console.WriteLine( "Illegal z coordinate {0}",
 						                                        coordElmt.GetAttribute( "z" ) );
 					continue;
 				}
 				
-				Coordinates  coords = new Coordinates(dist,dists,distz);
+				Coordinates  coords = new Coordinates(x,y,z);
 
 				// The anchors may be assigned tx powers that are different than the standard 20.
 				if ( ix.DebugLevel>=ix.Verbocity.Full)
