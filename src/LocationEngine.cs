@@ -94,6 +94,7 @@ namespace LocationEngine
                         Console.WriteLine("Read registry Config File:" + ConfigFName);
                     }
                 }
+                reg_key.Close();
                 return (ConfigFName);  
             }
             else
@@ -102,6 +103,7 @@ namespace LocationEngine
                 {
                     Console.WriteLine("FAILED to Read registry Config File name");
                 }
+                reg_key.Close();
                 return (null);  // LocationConfigFile value not found 
             }
         }
@@ -121,6 +123,7 @@ namespace LocationEngine
             }
 
             reg_key.SetValue(LOCATIONCONFIGFILE, ConfigFName);
+            reg_key.Close();
             return (ConfigFName);
         }
 
@@ -557,7 +560,7 @@ namespace LocationEngine
                 byte[] r_message = NotifyStatusMessage.BuildNotifyStatusMessage(NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_LOAD_FAIL, xml_file_name);
                 SendMessage(r_message);
             }
-            return (1);
+            return (return_status);
         }
 
 
@@ -593,8 +596,7 @@ namespace LocationEngine
         {
             try
             {
-                UdpClient udp = new UdpClient(RxPort);
-
+                using (UdpClient udp = new UdpClient(RxPort))
                 while (true)
                 {
                     IPEndPoint start = new IPEndPoint(IPAddress.Any, 0);
@@ -864,8 +866,10 @@ namespace LocationEngine
                 if (message.Length > 0)
                 {
                     IPEndPoint dest = new IPEndPoint(IPAddress.Parse(TxIPAddress), TxPort);
-                    UdpClient udp = new UdpClient();
-                    udp.Send(message, message.Length, dest);
+                    using (UdpClient udp = new UdpClient())
+                    {
+                        udp.Send(message, message.Length, dest);
+                    }
                 }
             }
             catch (Exception e)
@@ -892,8 +896,10 @@ namespace LocationEngine
                 if (message.Length > 0)
                 {
                     IPEndPoint dest = new IPEndPoint(IPAddress.Parse(LogIPAddress), LogPort);
-                    UdpClient udp = new UdpClient();
-                    udp.Send(message, message.Length, dest);
+                    using (UdpClient udp = new UdpClient())
+                    {
+                        udp.Send(message, message.Length, dest);
+                    }
                 }
             }
             catch (Exception e)

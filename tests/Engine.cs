@@ -26,7 +26,7 @@ namespace LocationEngineTests
 
         public readonly LocationEngine.LocationEngine engine;
         public readonly string config_file;
-        readonly int rx_port;
+        public readonly int rx_port;
         readonly UdpClient tx = Listener();
         readonly UdpClient log = Listener();
         public readonly List<ushort> at_start = new List<ushort>();  // notify status sent by the load and the start

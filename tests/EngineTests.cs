@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Net.NetworkInformation;
 using System.Xml;
 using LocationEngine;
 using Xunit;
@@ -31,6 +32,15 @@ namespace LocationEngineTests
                 Assert.Equal(ixmsg.bit_MSG_ACK | ixmsg.msg_TYPE_HEARTBEAT, ack[1]);
                 Assert.Equal(ixmsg.value_HB_STATUS_IDLE, ack[ixmsg.index_HB_MSG_STATUS]);
                 Assert.Equal(305419896u, ixmsg.GetUInt32(ack, ixmsg.index_HB_MSG_VALUE));
+
+                // Each reply's socket is closed once it is sent
+                int open_files = Directory.GetFiles("/proc/self/fd").Length;
+                for (int i = 0; i < 20; i++)
+                {
+                    e.Send("heartbeat", "1");
+                    Assert.NotNull(e.Next());
+                }
+                Assert.InRange(Directory.GetFiles("/proc/self/fd").Length, 0, open_files + 5);
             }
         }
 
@@ -148,12 +158,12 @@ namespace LocationEngineTests
         }
 
         [Theory]
-        [InlineData(null, NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_NOT_FOUND)]
-        [InlineData("<LocationConfigList><LocationConfig>", NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_LOAD_FAIL)]
-        [InlineData("AnchorList", NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_WARNING_NO_ANCHOR_DATA)]
-        [InlineData("CalibrationList", NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_WARNING_BAD_DISTANCE_MAP)]
-        [InlineData("Corners", NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_WARNING_BAD_GPS_MAPPING)]
-        public void ConfigurationProblemsAreNotified(string problem, ushort status)
+        [InlineData(null, NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_NOT_FOUND, 0)]
+        [InlineData("<LocationConfigList><LocationConfig>", NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_LOAD_FAIL, 0)]
+        [InlineData("AnchorList", NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_WARNING_NO_ANCHOR_DATA, 1)]
+        [InlineData("CalibrationList", NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_WARNING_BAD_DISTANCE_MAP, 1)]
+        [InlineData("Corners", NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_WARNING_BAD_GPS_MAPPING, 1)]
+        public void ConfigurationProblemsAreNotified(string problem, ushort status, byte loaded)
         {
             using (Engine e = new Engine())
             {
@@ -178,6 +188,13 @@ namespace LocationEngineTests
                 byte[] notify = e.Next();
                 Assert.Equal(status, Engine.Status(notify));
                 Assert.Equal(file, Engine.Text(notify));
+
+                // Once the update is over (16, 17 or 18 comes last), a load of the file tells whether it loaded
+                while (Engine.Status(notify) > NotifyStatusMessage.NSM_STATUS_CONFIG_FILE_NOT_FOUND)
+                {
+                    notify = e.Next();
+                }
+                Assert.Equal(loaded, e.engine.LoadConfiguration(file));
             }
         }
 
@@ -201,6 +218,14 @@ namespace LocationEngineTests
                 e.engine.Stop();
                 Assert.Equal(NotifyStatusMessage.NSM_STATUS_STOPPED, Engine.Status(e.Next()));
             }
+        }
+
+        [Fact]
+        public void ShutdownReleasesTheListeningPort()
+        {
+            Engine e = new Engine();
+            e.Dispose();
+            Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners(), listener => listener.Port == e.rx_port);
         }
 
         [Theory]
