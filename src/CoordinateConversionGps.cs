@@ -509,7 +509,7 @@ namespace LocationEngine {
           Console.WriteLine("OK");
         }
       }
-      string IdentityTestResultStr1 = string.Format("GeoDelta,OK,meters,");
+      string IdentityTestResultStr1 = string.Format("GeoDelta,{0},meters,", successes == 0 ? "OK" : "FAIL");
       IdentityTestResultStr1 +=
             string.Format("Geo1,x,{0:F1},y,{1:F1},z,{2:F1},",ErrorMeters1.x, ErrorMeters1.y, ErrorMeters1.z) +
             string.Format("Geo2,x,{0:F1},y,{1:F1},z,{2:F1},",ErrorMeters2.x, ErrorMeters2.y, ErrorMeters2.z) +
@@ -823,7 +823,7 @@ namespace LocationEngine {
       if (Angle1 == double.NaN || Angle2 == double.NaN) {
         return double.NaN;
       }
-      double Angle = (Angle1+Angle2);
+      double Angle = (Angle1-Angle2);
       if (Angle == -180) {
         Angle = 180;
       }

@@ -234,9 +234,9 @@ namespace LocationEngine
 
             if (anchorCount < n_3D)
             {
-                throw new ArgumentException("anchorCoordinates",
+                throw new ArgumentException(
                     String.Format("Need coordinates from at least 3, preferably 4, anchors.  Got coordinates from {0}.",
-                    anchorCount));
+                    anchorCount), "anchorCoordinates");
             }
 
             initialEstimates = new double[1 + n_3D]; // ignore [0]

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml;
 using LocationEngine;
 using Linfit;
 using Xunit;
@@ -28,6 +30,24 @@ namespace LocationEngineTests
             Assert.False(new ComputeLocationMessage(dropped, anchors).valid_rssi);
         }
 
+        [Fact]
+        public void DuplicateOrIncompleteAnchorsAreSkipped()
+        {
+            XmlDocument doc = Engine.Shipped();
+            XmlNode list = doc.SelectSingleNode("//AnchorList");
+            XmlNode duplicate = list.FirstChild.CloneNode(true);
+            XmlNode incomplete = list.LastChild.CloneNode(true);
+            incomplete.RemoveChild(incomplete.SelectSingleNode("TxPower"));
+            incomplete.SelectSingleNode("MacAddr").InnerText = "00A0C9000009";
+            list.InsertAfter(duplicate, list.FirstChild);
+            list.InsertAfter(incomplete, duplicate);
+
+            AnchorManager anchors = new AnchorManager(doc);
+            Assert.True(anchors.anchor_manager_valid);
+            Assert.Equal(5, anchors.Count());
+            Assert.False(anchors.HasAnchor(0xA0C9000009));
+        }
+
         [Theory]
         [InlineData(0, 0, 44.980000, -93.270000)]
         [InlineData(100, 0, 44.980000, -93.269612)]
@@ -48,6 +68,22 @@ namespace LocationEngineTests
             Assert.Equal(30, back.x, 1e-6);
             Assert.Equal(40, back.y, 1e-6);
             Assert.Equal(4, back.z, 1e-6);
+        }
+
+        [Fact]
+        public void ReferencePointsOffTheirGpsPointsFailTheIdentityTest()
+        {
+            XmlDocument doc = Engine.Shipped();
+            ((XmlElement)doc.SelectSingleNode("//GPSReference2/CartesianCoordinate")).SetAttribute("y", "40");
+            Assert.StartsWith("GeoDelta,FAIL,", new CoordinateConversionGps(doc).IdentityTestResultStr);
+        }
+
+        [Fact]
+        public void RotationBetweenParallelLinesIsNone()
+        {
+            Coordinates origin = new Coordinates(0, 0, 0);
+            Coordinates diagonal = new Coordinates(1, 1, 0);
+            Assert.Equal(0, CoordinateConversionGps.CalculateRotationZ(origin, diagonal, origin, diagonal), 1e-9);
         }
 
         [Fact]
@@ -116,6 +152,10 @@ namespace LocationEngineTests
             Assert.Equal(tag[0], found[0], 1e-4);
             Assert.Equal(tag[1], found[1], 1e-4);
             Assert.Equal(tag[2], found[2], 1e-4);
+
+            // Fewer than three anchors are refused, naming the argument
+            ArgumentException refused = Assert.Throws<ArgumentException>(() => new LocationEstimator().EstimateLocation_Test(new double[,] { { 0, 0, 0 }, { 10, 0, 0 } }, distances, weights, ref found, 0));
+            Assert.Equal("anchorCoordinates", refused.ParamName);
         }
 
         [Fact]
@@ -131,6 +171,8 @@ namespace LocationEngineTests
             for (int i = 0; i < 5; i++)
             {
                 Assert.Equal(points[i, 1], map.GetDistance(points[i, 0]), 0.1);
+                // A transmitter 10 dB under the default power is heard 10 dB lower at the same distance
+                Assert.Equal(points[i, 1], map.GetDistance(points[i, 0] - 10, 10), 0.1);
             }
 
             // The measured data of RssiDistanceMap_Test

@@ -277,7 +277,7 @@ namespace LocationEngine
                 s_byte_array[1] = 0;
                 for (int ii = 0; ii < 6; ii++)
                 {
-                    s_byte_array[ii+2] = message[5+ii];
+                    s_byte_array[ii+2] = message[index+ii];
                 }
             }
 

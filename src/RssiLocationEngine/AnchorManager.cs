@@ -163,6 +163,12 @@ namespace LocationEngine
 		{
 			foreach ( XmlNode n in anchor_list_xml ) 
 			{
+				if ( n.SelectSingleNode( "MacAddr" ) == null || n.SelectSingleNode( "TxPower" ) == null || n.SelectSingleNode( "CartesianCoordinate" ) == null )
+				{
+					if ( ix.DebugLevel>=ix.Verbocity.Minimal) Console.WriteLine( "Anchor {0} lacks a MacAddr, TxPower or CartesianCoordinate.", n.InnerXml );
+					continue;
+				}
+
 				string  mac_string = n.SelectSingleNode( "MacAddr" ).InnerXml;
 
 				ulong anchor_id;
@@ -212,7 +218,14 @@ namespace LocationEngine
 				if ( ix.DebugLevel>=ix.Verbocity.Full)
 					Console.WriteLine( "ID {0:x12}: {1},  pwr= {2}", anchor_id, coords, txPower );
 					
-				AddAnchor( new Anchor(anchor_id, bounding_box_adder, coords, rssi_distance_map, txPower ) );
+				try 
+				{
+					AddAnchor( new Anchor(anchor_id, bounding_box_adder, coords, rssi_distance_map, txPower ) );
+				}
+				catch ( AnchorExistsException e ) 
+				{
+					if ( ix.DebugLevel>=ix.Verbocity.Minimal) Console.WriteLine( e.Message );
+				}
 			}
 		}
 		private double GetBoundingBoxAdder(XmlDocument xml_configuration)

@@ -251,7 +251,7 @@ namespace LocationEngine
 			double dist;
 			try 
 			{
-				dist = Math.Exp( (-rssi - offset)/exponent );
+				dist = Math.Exp( (-(rssi + txPower - actualTxPower) - offset)/exponent );
 			}
 			catch (NotCalculatedException)
 			{
