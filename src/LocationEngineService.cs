@@ -10,6 +10,7 @@ namespace LocationEngine
     {
         private System.Timers.Timer service_timer;
         private LocationEngine main_location_engine;
+        private bool service_paused;
 
         private System.ComponentModel.IContainer components;
 
@@ -44,7 +45,6 @@ namespace LocationEngine
                 elapse_time = 1000 * 60 * 60;
             }
             ix.WriteServiceLogEntry(string.Format("Location Service starting. Write log every {0} seconds...", elapse_time / 1000));
-            ix.WriteServiceLogEntry(string.Format("Location Service starting. Write log every {0} seconds...", elapse_time / 1000));
 
             // Start timer to write to event log
             service_timer = new System.Timers.Timer();
@@ -77,6 +77,7 @@ namespace LocationEngine
                 ix.WriteServiceLogEntry("Location Service pausing...");
                 service_timer.Stop();
             }
+            service_paused = true;
             main_location_engine.Pause();
         }
 
@@ -84,6 +85,7 @@ namespace LocationEngine
         {
             ix.WriteServiceLogEntry("Location Service resuming...");
             service_timer.Start();
+            service_paused = false;
             main_location_engine.Continue();
         }
 
@@ -108,7 +110,10 @@ namespace LocationEngine
                     service_timer.Stop();
                     break;
                 case PowerBroadcastStatus.ResumeSuspend:
-                    service_timer.Start();
+                    if (!service_paused)
+                    {
+                        service_timer.Start();
+                    }
                     break;
                 default:
                     // No action
