@@ -24,6 +24,7 @@ namespace LocationEngine
             System.IO.FileInfo f = new System.IO.FileInfo(ix.ConfigurationFileName());
             System.IO.StreamReader sr = f.OpenText();
             string default_values_file = sr.ReadToEnd();
+            sr.Close();
 
             xml.LoadXml(default_values_file);
             return xml;

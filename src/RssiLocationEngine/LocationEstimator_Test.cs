@@ -62,7 +62,7 @@ namespace LocationEngine
 		public void SmallTest( int verbose )
 		{
 			// Test all test cases
-			for( int i=0; i < 4; i++ )
+			for( int i=0; i < 5; i++ )
 			{	
 				SmallTest( verbose, i);
 			}

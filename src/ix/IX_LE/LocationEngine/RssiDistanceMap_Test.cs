@@ -129,7 +129,7 @@ namespace LocationEngine
              try
              {
                 param.offset = rdp.offset;
-                param.exponent = rdp.offset;
+                param.exponent = rdp.exponent;
              }
              catch (NoSamplesException)
              {
@@ -151,7 +151,7 @@ namespace LocationEngine
             try
             {
                param.offset = rdp.offset;
-               param.exponent = rdp.offset;
+               param.exponent = rdp.exponent;
                failure = false;
             }
             catch (NoSamplesException)
@@ -177,7 +177,7 @@ namespace LocationEngine
             try
             {
                 param.offset = rdp.offset;
-                param.exponent = rdp.offset;
+                param.exponent = rdp.exponent;
                 failure = false;
             }
             catch (NoSamplesException)
