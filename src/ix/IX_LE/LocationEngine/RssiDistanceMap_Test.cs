@@ -129,7 +129,7 @@ namespace LocationEngine
              try
              {
                 param.offset = rdp.offset;
-                param.exponent = rdp.exponent;
+                param.exponent = rdp.offset;
              }
              catch (NoSamplesException)
              {
